@@ -1,0 +1,4 @@
+namespace CsvHelper.Generators;
+
+// equatable
+internal sealed record AssignmentModel(string Member, string Value, int Column, int Owner, bool MustInitialize);

@@ -1,0 +1,4 @@
+namespace CsvHelper.Generators;
+
+// equatable
+internal sealed record EnumModel(string Method, string Type, string? DisplayName, EquatableArray<EnumNameModel> Names);
