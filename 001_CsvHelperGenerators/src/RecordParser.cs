@@ -450,15 +450,15 @@ internal sealed class RecordParser
 					// assigned afterwards, only when their column exists.
 					if (!memberSettings2.Optional || column2 < 0)
 					{
-						list3.Add(new AssignmentModel(name, text2, column2, owner, RequireInit: requireInit));
+						list3.Add(new AssignmentModel(name, text2, column2, owner, MustInitialize: requireInit));
 					}
 					else if (requireInit)
 					{
-						list3.Add(new AssignmentModel(name, Field(column2) + " >= 0 ? " + Parenthesize(text2) + " : " + Default(type2), column2, owner, RequireInit: true));
+						list3.Add(new AssignmentModel(name, Field(column2) + " >= 0 ? " + Parenthesize(text2) + " : " + Default(type2), column2, owner, MustInitialize: true));
 					}
 					else
 					{
-						list4.Add(new AssignmentModel(name, text2, column2, owner, RequireInit: false));
+						list4.Add(new AssignmentModel(name, text2, column2, owner, MustInitialize: false));
 					}
 					members.Add(MemberOf(symbol3.Name, type2, memberSettings2, memberSettings2.Optional, parameter: false));
 				}

@@ -335,7 +335,7 @@ public sealed class CsvDynamicRecord : IDynamicMetaObjectProvider, IReadOnlyDict
 			: index;
 	}
 
-	private static ReadOnlySpan<byte> Value( ReadOnlySpan<byte> raw, byte quote )
+	internal static ReadOnlySpan<byte> Value( ReadOnlySpan<byte> raw, byte quote )
 	{
 		// A field with no quote between its enclosing quotes needs no copy.
 		var length = raw.Length;

@@ -193,10 +193,10 @@ namespace CsvHelper
         /// </summary>
         internal void Validate()
         {
-            // The range check relies on Strict and Escape being the lowest and highest members of
-            // CsvMode. A value cast from an integer outside that range is rejected here, before
+            // The range check relies on Rfc4180 and FixedWidth being the lowest and highest members
+            // of CsvMode. A value cast from an integer outside that range is rejected here, before
             // any mode-specific rule runs.
-            if (Mode is < CsvMode.Strict or > CsvMode.Escape)
+            if (Mode is < CsvMode.Rfc4180 or > CsvMode.FixedWidth)
             {
                 throw new ArgumentOutOfRangeException(nameof(Mode), Mode, "Unknown mode.");
             }
@@ -280,7 +280,7 @@ namespace CsvHelper
                 // The quote only has a meaning in Strict mode, so a separator equal to the quote
                 // is allowed in Escape mode. The same holds for the escape character in Strict
                 // mode.
-                if (Mode == CsvMode.Strict && sep == Quote)
+                if (Mode == CsvMode.Rfc4180 && sep == Quote)
                 {
                     throw new ArgumentException("Separator and Quote must differ.", nameof(Separator));
                 }
@@ -299,7 +299,7 @@ namespace CsvHelper
 
             if (CommentPrefix is char c)
             {
-                if (Mode == CsvMode.Strict && c == Quote)
+                if (Mode == CsvMode.Rfc4180 && c == Quote)
                 {
                     throw new ArgumentException("Quote and CommentPrefix must differ.", nameof(CommentPrefix));
                 }
@@ -335,7 +335,7 @@ namespace CsvHelper
 
                 // By precedence, && binds tighter than ||, so this reads as (Strict and c is the
                 // quote) or (Escape and c is the escape character).
-                if (Mode == CsvMode.Strict && c == Quote || Mode == CsvMode.Escape && c == Escape)
+                if (Mode == CsvMode.Rfc4180 && c == Quote || Mode == CsvMode.Escape && c == Escape)
                 {
                     throw new ArgumentException($"{nameof(WhitespaceCharacters)} cannot contain the quote or the escape character.", nameof(WhitespaceCharacters));
                 }
@@ -362,7 +362,7 @@ namespace CsvHelper
                 // passes it when there is no comment prefix. For example, with ",;\t|" in Strict
                 // mode, a quote of '"' and no comment prefix, ',' already sets hasAny.
                 hasAny |=
-                    !(Mode == CsvMode.Strict && c == Quote) &&
+                    !(Mode == CsvMode.Rfc4180 && c == Quote) &&
                     !(Mode == CsvMode.Escape && c == Escape) &&
                     c != CommentPrefix;
             }

@@ -24,4 +24,68 @@ internal static class CsvSeparatorDetector
 
         return false;
     }
+    /// <summary>
+    /// The candidate whose count per line, outside quotes, is the same and non-zero in the most
+    /// lines; the earlier candidate wins a tie, and the first when none occurs at all.
+    /// </summary>
+    /// <param name="data">The first buffered bytes; a last line without a line break is left out unless <paramref name="complete"/>.</param>
+    /// <param name="candidates">The characters the separator is chosen from.</param>
+    /// <param name="quote">The quote byte, or -1 when quotes have no meaning.</param>
+    /// <param name="complete">True when <paramref name="data"/> is the whole input.</param>
+    public static char Detect(ReadOnlySpan<byte> data, string candidates, int quote, bool complete)
+    {
+        var n = candidates.Length;
+        // counts[c, line] as one run per candidate; the counts of a line are compared across lines.
+        Span<int> counts = n <= StackCandidates ? stackalloc int[StackCandidates * MaxLines] : new int[n * MaxLines];
+        counts.Clear();
+
+        var lines = 0;
+        var inQuote = false;
+        var lineStart = 0;
+        for (var i = 0; i < data.Length && lines < MaxLines; i++)
+        {
+            var b = data[i];
+            if (b == quote)
+            {
+                inQuote = !inQuote;
+            }
+            else if (!inQuote && (b == (byte)'\n' || b == (byte)'\r'))
+            {
+                // CRLF ends one line, not two, and an empty line is no sample.
+                if (i > lineStart) lines++;
+                lineStart = i + 1;
+            }
+            else if (!inQuote && b < 128)
+            {
+                var c = candidates.IndexOf((char)b);
+                if (c >= 0) counts[c * MaxLines + lines]++;
+            }
+        }
+
+        if (complete && lines < MaxLines && lineStart < data.Length) lines++;
+
+        var best = 0;
+        var bestScore = 0;
+        for (var c = 0; c < n; c++)
+        {
+            var row = counts.Slice(c * MaxLines, lines);
+            var score = 0;
+            foreach (var count in row)
+            {
+                if (count == 0) continue;
+                // The lines that share this line's count; the most shared count is the score.
+                var same = 0;
+                foreach (var other in row) if (other == count) same++;
+                score = Math.Max(score, same);
+            }
+
+            if (score > bestScore)
+            {
+                best = c;
+                bestScore = score;
+            }
+        }
+
+        return candidates[best];
+    }
 }

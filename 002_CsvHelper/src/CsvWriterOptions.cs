@@ -164,7 +164,7 @@ public sealed record CsvWriterOptions
 	/// </summary>
 	internal void Validate()
 	{
-		if (Mode is not (CsvMode.RFC4180 or CsvMode.NoEscape or CsvMode.Escape or CsvMode.FixedWidth))
+		if (Mode is not (CsvMode.Rfc4180 or CsvMode.NoEscape or CsvMode.Escape or CsvMode.FixedWidth))
 		{
 			throw new ArgumentOutOfRangeException(nameof(Mode), Mode, "Unknown mode.");
 		}
@@ -176,7 +176,7 @@ public sealed record CsvWriterOptions
 			throw new ArgumentOutOfRangeException(nameof(BufferSize), $"{nameof(BufferSize)} must be at least 256 bytes.");
 		}
 
-		if (Quoting is not (CsvQuoting.Necessary or CsvQuoting.All or CsvQuoting.NonNumeric))
+		if (Quoting is not (CsvQuoting.WhenNeeded or CsvQuoting.Always or CsvQuoting.WhenNeededOrWhitespace))
 		{
 			throw new ArgumentOutOfRangeException(nameof(Quoting), Quoting, "Unknown quoting.");
 		}
@@ -224,7 +224,7 @@ public sealed record CsvWriterOptions
 		}
 
 		// The quote is only checked in RFC4180 mode; the other modes never quote with it.
-		if (Mode == CsvMode.RFC4180)
+		if (Mode == CsvMode.Rfc4180)
 		{
 			CsvReaderOptions.ValidateAscii(Quote, nameof(Quote));
 			if (Quote == separator)
@@ -259,7 +259,7 @@ public sealed record CsvWriterOptions
 				throw new ArgumentException($"{nameof(Separator)} and {nameof(CommentPrefix)} must differ.", nameof(CommentPrefix));
 			}
 
-			if (Mode == CsvMode.RFC4180 && prefix2 == Quote)
+			if (Mode == CsvMode.Rfc4180 && prefix2 == Quote)
 			{
 				throw new ArgumentException($"{nameof(Quote)} and {nameof(CommentPrefix)} must differ.", nameof(CommentPrefix));
 			}
@@ -279,7 +279,7 @@ public sealed record CsvWriterOptions
 
 	private void ValidateInjection()
 	{
-		if (Injection is not (CsvInjection.None or CsvInjection.Escape or CsvInjection.Quote or CsvInjection.Remove))
+		if (Injection is not (CsvInjection.None or CsvInjection.Escape or CsvInjection.Strip or CsvInjection.Throw))
 		{
 			throw new ArgumentOutOfRangeException(nameof(Injection), Injection, "Unknown injection handling.");
 		}

@@ -31,6 +31,12 @@ namespace CsvHelper
 			return ref System.Runtime.InteropServices.MemoryMarshal.GetReference( span );
 		}
 
+		[MethodImpl( MethodImplOptions.AggressiveInlining )]
+		public static ReadOnlySpan<T> CreateReadOnlySpan<T>( ref T reference, int length )
+		{
+			return System.Runtime.InteropServices.MemoryMarshal.CreateReadOnlySpan( ref reference, length );
+		}
+
 		/// <summary>
 		/// Succeeds only when the memory wraps an array; the segment then carries that array's
 		/// offset and count.
