@@ -99,7 +99,7 @@ public sealed partial class CsvReader
 			Fill();
 		}
 
-		if (buffer.AsSpan(0, end).StartsWith("\xEF\xBB\xBF"u8))
+		if (buffer.AsSpan(0, end).StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]))
 		{
 			recStart = 3;
 		}

@@ -49,7 +49,7 @@ public sealed class CsvWriter : IDisposable
 
 		if (options.WriteByteOrderMark)
 		{
-			Write("\xEF\xBB\xBF"u8);
+			Write((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]);
 		}
 	}
 
