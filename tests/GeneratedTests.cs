@@ -110,5 +110,7 @@ public class GeneratedTests
 		Assert.Equal(Color.Green, reader.Parse<Color>("c"));
 		Assert.Equal(Color.Green, row.Parse<Color>(0));
 		Assert.True(reader.TryParse<Color>(0, out var color) && color == Color.Green);
+		Assert.Equal(Color.Green, row[0].Parse<Color>());
+		Assert.Equal(Color.Green, Csv.Reader("c\nGreen\n").GetRecords<CsvDynamicRecord>().Single().Parse<Color>("c"));
 	}
 }
