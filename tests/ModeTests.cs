@@ -101,8 +101,10 @@ public class ModeTests
 	[Fact]
 	public void A_sep_line_names_the_separator()
 	{
-		using var reader = Csv.Reader("sep=;\r\nName;Value\r\na,b;1\r\n", new CsvReaderOptions { Separator = null });
+		var lines = new List<long>();
+		using var reader = Csv.Reader("sep=;\r\nName;Value\r\na,b;1\r\nx\"y;2\r\n", new CsvReaderOptions { Separator = null, OnMalformedRecord = r => lines.Add(r.LineNumber) });
 
-		Assert.Equal([new Pair("a,b", 1)], reader.GetRecords<Pair>());
+		Assert.Equal([new Pair("a,b", 1), new Pair("x\"y", 2)], reader.GetRecords<Pair>());
+		Assert.Equal([4L], lines);
 	}
 }

@@ -125,6 +125,9 @@ public sealed partial class CsvReader
 				Fill();
 			}
 
+			// The hint takes one line, which line numbers count.
+			nextLine++;
+
 			return;
 		}
 
