@@ -28,6 +28,10 @@ public class ModeTests
 			var field = new string('x', pad) + "\\,y";
 			var rows = Csv.Rows(field + ",z\n", EscapeRead);
 			Assert.Equal([new string('x', pad) + ",y", "z"], rows.Single());
+
+			// An escaped CRLF whose LF starts the next block stays in the field.
+			rows = Csv.Rows(new string('x', pad) + "\\\r\ny,z\n", EscapeRead);
+			Assert.Equal([new string('x', pad) + "\r\ny", "z"], rows.Single());
 		}
 	}
 

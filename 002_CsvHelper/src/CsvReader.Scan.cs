@@ -342,12 +342,12 @@ public sealed partial class CsvReader
 		escapes?.Clear();
 
 		// InQuote: inside a quoted field; PrevCloseQ: right after a quote that may close it;
-		// FieldQuoted: the field began with a quote; PrevEscape: the byte at escaped is literal.
+		// FieldQuoted: the field began with a quote; PrevEscape: the block's first byte is escaped;
+		// PrevEscapedCr: the block's first byte is the LF of an escaped CRLF.
 		var carry = ScanCarry.Initial;
 		var count = 0;
 		var fieldStart = start;
 		var lastQuote = -2;
-		var escaped = -1;
 		CsvMalformedReason? reason = null;
 		var recordEnd = -1;
 
@@ -382,7 +382,12 @@ public sealed partial class CsvReader
 			var nlM = (lfM | crM) & valid;
 			qM &= valid;
 
-			if (qM == 0 && carry.InQuote == 0 && carry.PrevCloseQ == 0 && escaped < p)
+			// The bytes the escapes of this block make literal; the first one may come from the
+			// block before.
+			var literalM = carry.PrevEscape | carry.PrevEscapedCr;
+			carry.PrevEscape = carry.PrevEscapedCr = 0;
+
+			if (qM == 0 && carry.InQuote == 0 && carry.PrevCloseQ == 0 && literalM == 0)
 			{
 				// No quote or escape in the block and none open: every separator ends a field and
 				// the first line break ends the record, so the flattener writes them all at once.
@@ -417,13 +422,20 @@ public sealed partial class CsvReader
 				events &= events - 1;
 				var pos = p + bit;
 
-				if (pos == escaped)
+				if ((literalM >> bit & 1) != 0)
 				{
 					// An escaped byte is literal; an escaped CR takes its LF with it.
-					escaped = buf[pos] == '\r' && pos + 1 < end && buf[pos + 1] == '\n' ? pos + 1 : -1;
-					if (buf[pos] == '\r' && pos + 1 >= end && !eof)
+					if (buf[pos] == '\r')
 					{
-						return ScanResult.NeedMore;
+						if (pos + 1 >= end && !eof)
+						{
+							return ScanResult.NeedMore;
+						}
+
+						if (pos + 1 < end && buf[pos + 1] == '\n')
+						{
+							Escape(ref literalM, bit, ref carry.PrevEscapedCr);
+						}
 					}
 
 					continue;
@@ -446,7 +458,7 @@ public sealed partial class CsvReader
 						}
 
 						(escapes ??= []).Add(pos);
-						escaped = pos + 1;
+						Escape(ref literalM, bit, ref carry.PrevEscape);
 					}
 					else if (carry.InQuote != 0)
 					{
@@ -534,6 +546,22 @@ public sealed partial class CsvReader
 		}
 
 		return ScanResult.Record;
+	}
+
+	/// <summary>
+	/// Makes the byte after <paramref name="bit"/> literal: in this block, or through the carry
+	/// flag when it is the next block's first.
+	/// </summary>
+	private static void Escape(ref ulong literalM, int bit, ref ulong next)
+	{
+		if (bit == 63)
+		{
+			next = 1;
+		}
+		else
+		{
+			literalM |= 1UL << (bit + 1);
+		}
 	}
 
 	/// <summary>
