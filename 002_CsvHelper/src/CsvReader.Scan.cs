@@ -55,8 +55,10 @@ public sealed partial class CsvReader
 	private int sideNext;
 	private List<int>? escapes;
 
-	// Once a dynamic record holds the arrays they are only ever replaced, never written again.
+	// Once a dynamic record holds the arrays they are only ever replaced, never written again;
+	// the records then follow each other in the table from nextEntry on.
 	private bool keep;
+	private int nextEntry;
 
 	private enum ScanResult
 	{
@@ -71,7 +73,6 @@ public sealed partial class CsvReader
 		escapeMode = options.Mode == CsvMode.Escape;
 		fixedWidth = options.Mode == CsvMode.FixedWidth;
 		quoting = options.Mode is CsvMode.Rfc4180 or CsvMode.Escape;
-		// In Escape mode the quote has no meaning, so the escape takes its place in the masks.
 		quote = (byte)options.Quote;
 		separator = (byte)(options.Separator ?? ',');
 		comment = options.CommentPrefix is { } prefix ? prefix : -1;
@@ -176,8 +177,6 @@ public sealed partial class CsvReader
 			nextEntry = first + fieldCount + 1;
 		}
 	}
-
-	private int nextEntry;
 
 	/// <summary>
 	/// Scans the next record, past skipped lines, comments and empty lines.
@@ -332,6 +331,7 @@ public sealed partial class CsvReader
 		where TFlattener : struct, IFlattener<TFlattener>
 	{
 		var start = recStart;
+		// In Escape mode the quote has no meaning, so the escape takes its place in the masks.
 		var masks = default(TMasks).Create(separator, escapeMode ? (byte)Options.Escape : quote, 0);
 		var flattener = default(TFlattener).Create();
 		var buf = buffer;
@@ -617,7 +617,7 @@ public sealed partial class CsvReader
 			}
 
 			fieldCount = widths.Length;
-			FinishSide();
+			data = side;
 			return;
 		}
 
@@ -636,7 +636,7 @@ public sealed partial class CsvReader
 				start = stop;
 			}
 
-			FinishSide();
+			data = side;
 		}
 	}
 
@@ -682,20 +682,18 @@ public sealed partial class CsvReader
 			at += compactor.Compact(ref buffer[start + block], ref side[at], 0, keepM);
 		}
 
-		// Each entry moves back by the escapes before it; the entries and the escapes both rise.
-		var dropped = 0;
+		// Each entry, one past its field's terminator, moves back by the escapes before that
+		// terminator; the entries and the escapes both rise.
 		k = 0;
 		for (var i = first; i <= first + fieldCount; i++)
 		{
 			var position = table[i] & int.MaxValue;
-			var stop = i == first ? position : position - 1;
-			while (k < list.Count && list[k] < stop)
+			while (k < list.Count && list[k] < position - 1)
 			{
 				k++;
-				dropped++;
 			}
 
-			table[i] = sideNext + position - start - dropped;
+			table[i] = sideNext + position - start - k;
 		}
 
 		data = side;
@@ -742,6 +740,4 @@ public sealed partial class CsvReader
 		sideNext += field.Length + 1;
 		table[first + index + 1] = sideNext;
 	}
-
-	private void FinishSide() => data = side;
 }

@@ -42,30 +42,24 @@ internal static class CsvValue
 	/// </summary>
 	public static bool TryParse<T>(ReadOnlySpan<byte> s, IFormatProvider provider, CsvBooleanText booleans, out T value)
 	{
-		bool ok;
-		value = default!;
+		if (typeof(T) == typeof(int)) return Result(CsvParse.TryInt32(s, provider, out var i), i, out value);
+		if (typeof(T) == typeof(long)) return Result(CsvParse.TryInt64(s, provider, out var l), l, out value);
+		if (typeof(T) == typeof(double)) return Result(CsvParse.TryDouble(s, provider, out var d), d, out value);
+		if (typeof(T) == typeof(float)) return Result(CsvParse.TrySingle(s, provider, out var f), f, out value);
+		if (typeof(T) == typeof(decimal)) return Result(CsvParse.TryDecimal(s, provider, out var m), m, out value);
+		if (typeof(T) == typeof(bool)) return Result(booleans.TryParse(s, out var b), b, out value);
 
-		if (typeof(T) == typeof(int)) { ok = CsvParse.TryInt32(s, provider, out var v); value = As<int, T>(v); }
-		else if (typeof(T) == typeof(long)) { ok = CsvParse.TryInt64(s, provider, out var v); value = As<long, T>(v); }
-		else if (typeof(T) == typeof(double)) { ok = CsvParse.TryDouble(s, provider, out var v); value = As<double, T>(v); }
-		else if (typeof(T) == typeof(float)) { ok = CsvParse.TrySingle(s, provider, out var v); value = As<float, T>(v); }
-		else if (typeof(T) == typeof(decimal)) { ok = CsvParse.TryDecimal(s, provider, out var v); value = As<decimal, T>(v); }
-		else if (typeof(T) == typeof(bool)) { ok = booleans.TryParse(s, out var v); value = As<bool, T>(v); }
-		else
+		// The date and Guid forms have no try form in CsvParse; their exception is the miss.
+		try
 		{
-			// The date and Guid forms have no try form in CsvParse; their exception is the miss.
-			try
-			{
-				value = Parse<T>(s, provider, true, booleans);
-				ok = true;
-			}
-			catch (FormatException)
-			{
-				ok = false;
-			}
+			value = Parse<T>(s, provider, true, booleans);
+			return true;
 		}
-
-		return ok;
+		catch (FormatException)
+		{
+			value = default!;
+			return false;
+		}
 	}
 
 	/// <summary>
@@ -86,7 +80,7 @@ internal static class CsvValue
 		}
 		finally
 		{
-			Return(rented);
+			System.Buffers.ArrayPool<char>.Shared.Return(rented);
 		}
 	}
 
@@ -104,23 +98,22 @@ internal static class CsvValue
 		}
 		finally
 		{
-			Return(rented);
+			System.Buffers.ArrayPool<char>.Shared.Return(rented);
 		}
 	}
 
-	private static ReadOnlySpan<char> Decode(ReadOnlySpan<byte> s, out char[]? rented)
+	private static ReadOnlySpan<char> Decode(ReadOnlySpan<byte> s, out char[] rented)
 	{
 		// A UTF-8 field never decodes to more characters than it has bytes.
 		rented = System.Buffers.ArrayPool<char>.Shared.Rent(Math.Max(s.Length, 1));
 		return rented.AsSpan(0, Encoding.UTF8.GetChars(s, rented));
 	}
 
-	private static void Return(char[]? rented)
+	[MethodImpl(MethodImplOptions.AggressiveInlining)]
+	private static bool Result<TFrom, T>(bool ok, TFrom parsed, out T value)
 	{
-		if (rented is not null)
-		{
-			System.Buffers.ArrayPool<char>.Shared.Return(rented);
-		}
+		value = As<TFrom, T>(parsed);
+		return ok;
 	}
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]

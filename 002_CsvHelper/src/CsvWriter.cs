@@ -262,7 +262,7 @@ public sealed class CsvWriter : IDisposable
 
 		// An ASCII field that needs no quote or escape is copied straight into the buffer; the
 		// narrowing also tells whether it holds a byte that does.
-		if (!prefix && !fixedWidth && field.Length <= 32 && Plain(field, type, index))
+		if (!prefix && !fixedWidth && field.Length <= 32 && Plain(field, index))
 		{
 			Reserve(field.Length);
 			var special = AsciiField.TryNarrow(field, ref buffer[length], separator, options.Mode == CsvMode.Escape ? escape : quote);
@@ -318,7 +318,7 @@ public sealed class CsvWriter : IDisposable
 	/// <summary>
 	/// True when only a separator, quote or line break inside could make the field need quotes.
 	/// </summary>
-	private bool Plain(ReadOnlySpan<char> field, Type? type, int index)
+	private bool Plain(ReadOnlySpan<char> field, int index)
 	{
 		var options = Options;
 		if (options.Quoting != CsvQuoting.WhenNeeded || options.ShouldQuote is not null)
