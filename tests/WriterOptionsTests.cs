@@ -119,6 +119,32 @@ public class WriterOptionsTests
 	}
 
 	[Fact]
+	public void An_empty_field_after_a_separator_or_line_end_that_fills_the_buffer_is_written()
+	{
+		var options = new CsvWriterOptions { BufferSize = 256, ValidateFieldCount = false };
+		var afterLineEnd = Csv.Write(w =>
+		{
+			w.WriteField(new string('a', 254));
+			w.NextRecord();
+			w.WriteField("");
+			w.WriteField("b");
+			w.NextRecord();
+		}, options);
+		var afterSeparator = Csv.Write(w =>
+		{
+			w.WriteField(new string('x', 255));
+			w.WriteField((string?)null);
+			w.NextRecord();
+			w.WriteField("y");
+			w.WriteField("z");
+			w.NextRecord();
+		}, options);
+
+		Assert.Equal(new string('a', 254) + "\r\n,b\r\n", afterLineEnd);
+		Assert.Equal(new string('x', 255) + ",\r\ny,z\r\n", afterSeparator);
+	}
+
+	[Fact]
 	public void Invalid_options_are_rejected()
 	{
 		Assert.Throws<ArgumentException>(() => new CsvWriter(new MemoryStream(), new CsvWriterOptions { NewLine = "\n\n" }));

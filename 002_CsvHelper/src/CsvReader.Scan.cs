@@ -64,7 +64,6 @@ public sealed partial class CsvReader
 	{
 		Record,
 		NeedMore,
-		End,
 	}
 
 	private void InitializeScan()
@@ -228,12 +227,6 @@ public sealed partial class CsvReader
 
 				Fill();
 				continue;
-			}
-
-			if (result == ScanResult.End)
-			{
-				fieldCount = 0;
-				return false;
 			}
 
 			recordOffset = bufferOffset + start;

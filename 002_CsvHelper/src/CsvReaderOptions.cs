@@ -277,8 +277,8 @@ namespace CsvHelper
 
             if (Separator is char sep)
             {
-                // The quote only has a meaning in Strict mode, so a separator equal to the quote
-                // is allowed in Escape mode. The same holds for the escape character in Strict
+                // The quote only has a meaning in Rfc4180 mode, so a separator equal to the quote
+                // is allowed in Escape mode. The same holds for the escape character in Rfc4180
                 // mode.
                 if (Mode == CsvMode.Rfc4180 && sep == Quote)
                 {
@@ -333,7 +333,7 @@ namespace CsvHelper
             {
                 ValidateAscii(c, nameof(WhitespaceCharacters));
 
-                // By precedence, && binds tighter than ||, so this reads as (Strict and c is the
+                // By precedence, && binds tighter than ||, so this reads as (Rfc4180 and c is the
                 // quote) or (Escape and c is the escape character).
                 if (Mode == CsvMode.Rfc4180 && c == Quote || Mode == CsvMode.Escape && c == Escape)
                 {
@@ -359,7 +359,7 @@ namespace CsvHelper
                 ValidateAscii(c, nameof(SeparatorCandidates));
 
                 // The test c != CommentPrefix compares a char with a char?, so any character
-                // passes it when there is no comment prefix. For example, with ",;\t|" in Strict
+                // passes it when there is no comment prefix. For example, with ",;\t|" in Rfc4180
                 // mode, a quote of '"' and no comment prefix, ',' already sets hasAny.
                 hasAny |=
                     !(Mode == CsvMode.Rfc4180 && c == Quote) &&

@@ -264,7 +264,9 @@ public sealed class CsvWriter : IDisposable
 		// narrowing also tells whether it holds a byte that does.
 		if (!prefix && !fixedWidth && field.Length <= 32 && Plain(field, index))
 		{
-			Reserve(field.Length);
+			// One byte more than the field: buffer[length] must lie inside the buffer even for
+			// an empty field after a separator or line end that filled it.
+			Reserve(field.Length + 1);
 			var special = AsciiField.TryNarrow(field, ref buffer[length], separator, options.Mode == CsvMode.Escape ? escape : quote);
 			if (special == 0 || special == 1 && options.Mode == CsvMode.NoEscape)
 			{
