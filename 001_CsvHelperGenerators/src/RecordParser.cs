@@ -1989,8 +1989,16 @@ internal sealed class RecordParser
 			select f)
 		{
 			// Each enum member's own name maps to itself first, so an alias cannot take over a
-			// real member name that comes earlier.
-			list.Add(new EnumNameModel(item.Name, item.Name));
+			// real member name that comes earlier; an earlier alias that takes a later name is reported.
+			EnumNameModel? taken = list.FirstOrDefault((EnumNameModel n) => n.Text == item.Name);
+			if (taken == null)
+			{
+				list.Add(new EnumNameModel(item.Name, item.Name));
+			}
+			else
+			{
+				Report(Diagnostics.InvalidAttributeArgument, item.Locations.FirstOrDefault(), enumType.ToDisplayString() + "." + taken.Member, "[CsvEnumName]", "'" + item.Name + "' names the member " + item.Name);
+			}
 			AttributeData? attributeData = Attribute(item, enumNameAttribute);
 			if (attributeData != null)
 			{
