@@ -181,27 +181,27 @@ internal sealed class RecordParser
 		compilation = context.SemanticModel.Compilation;
 		semanticModel = context.SemanticModel;
 		host = (INamedTypeSymbol)context.TargetSymbol;
-		type = ((mappedType != null) ? mappedType : host);
+		type = mappedType ?? host;
 		mapped = mappedType != null;
 		syntax = (TypeDeclarationSyntax)context.TargetNode;
 		this.cancellationToken = cancellationToken;
-		recordAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvRecordAttribute");
-		columnAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvColumnAttribute");
-		ignoreAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvIgnoreAttribute");
-		constructorAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvConstructorAttribute");
-		formatAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvFormatAttribute");
-		converterAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvConverterAttribute");
-		nullValuesAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvNullValuesAttribute");
-		booleanValuesAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvBooleanValuesAttribute");
-		enumNameAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvEnumNameAttribute");
-		defaultAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvDefaultAttribute");
-		cultureAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvCultureAttribute");
-		constantAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvConstantAttribute");
-		validateAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvValidateAttribute");
-		ignoreBaseAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvIgnoreBaseAttribute");
-		optionsAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvOptionsAttribute");
-		mapAttribute = compilation.GetTypeByMetadataName("CsvHelper.CsvRecordMapAttribute");
-		converterInterface = compilation.GetTypeByMetadataName("CsvHelper.ICsvConverter`1");
+		recordAttribute = compilation.GetTypeByMetadataName(RecordAttributeName);
+		columnAttribute = compilation.GetTypeByMetadataName(ColumnAttributeName);
+		ignoreAttribute = compilation.GetTypeByMetadataName(IgnoreAttributeName);
+		constructorAttribute = compilation.GetTypeByMetadataName(ConstructorAttributeName);
+		formatAttribute = compilation.GetTypeByMetadataName(FormatAttributeName);
+		converterAttribute = compilation.GetTypeByMetadataName(ConverterAttributeName);
+		nullValuesAttribute = compilation.GetTypeByMetadataName(NullValuesAttributeName);
+		booleanValuesAttribute = compilation.GetTypeByMetadataName(BooleanValuesAttributeName);
+		enumNameAttribute = compilation.GetTypeByMetadataName(EnumNameAttributeName);
+		defaultAttribute = compilation.GetTypeByMetadataName(DefaultAttributeName);
+		cultureAttribute = compilation.GetTypeByMetadataName(CultureAttributeName);
+		constantAttribute = compilation.GetTypeByMetadataName(ConstantAttributeName);
+		validateAttribute = compilation.GetTypeByMetadataName(ValidateAttributeName);
+		ignoreBaseAttribute = compilation.GetTypeByMetadataName(IgnoreBaseAttributeName);
+		optionsAttribute = compilation.GetTypeByMetadataName(OptionsAttributeName);
+		mapAttribute = compilation.GetTypeByMetadataName(MapAttributeName);
+		converterInterface = compilation.GetTypeByMetadataName(ConverterInterfaceName);
 		uriType = compilation.GetTypeByMetadataName("System.Uri");
 		listType = compilation.GetTypeByMetadataName("System.Collections.Generic.List`1");
 		dictionaryType = compilation.GetTypeByMetadataName("System.Collections.Generic.Dictionary`2");
@@ -209,14 +209,14 @@ internal sealed class RecordParser
 		readOnlyDictionaryInterface = compilation.GetTypeByMetadataName("System.Collections.Generic.IReadOnlyDictionary`2");
 		// The first converter registered for a value type wins; later assembly-level converters
 		// for the same type are ignored.
-		foreach (var (converter, attribute2) in AssemblyConverterParser.Converters(compilation, converterAttribute, converterInterface))
+		foreach (var (converter, attribute) in AssemblyConverterParser.Converters(compilation, converterAttribute, converterInterface))
 		{
 			if (!assemblyConverters.ContainsKey(converter))
 			{
-				assemblyConverters.Add(converter, attribute2);
+				assemblyConverters.Add(converter, attribute);
 			}
 		}
-		setsRequiredMembers = compilation.GetTypeByMetadataName("System.Diagnostics.CodeAnalysis.SetsRequiredMembersAttribute");
+		setsRequiredMembers = compilation.GetTypeByMetadataName(SetsRequiredMembersName);
 		spanParsable = compilation.GetTypeByMetadataName("System.ISpanParsable`1");
 		formatProvider = compilation.GetTypeByMetadataName("System.IFormatProvider");
 		// The reader is only looked up when ISpanParsable<> exists, so on older target frameworks
@@ -247,36 +247,36 @@ internal sealed class RecordParser
 
 	public static RecordModel ParseMap(GeneratorAttributeSyntaxContext context, CancellationToken cancellationToken)
 	{
-		INamedTypeSymbol? typeSymbol = context.Attributes[0].ConstructorArguments.FirstOrDefault().Value as INamedTypeSymbol;
+		INamedTypeSymbol? mappedType = context.Attributes[0].ConstructorArguments.FirstOrDefault().Value as INamedTypeSymbol;
 		// An error type, or a missing typeof argument, produces a skipped model rather than a
 		// parse. The compiler already reports the bad argument.
-		RecordParser recordParser = new RecordParser(context, (typeSymbol == null || typeSymbol.TypeKind == TypeKind.Error) ? null : typeSymbol, cancellationToken);
-		if (!recordParser.mapped)
+		RecordParser parser = new RecordParser(context, (mappedType == null || mappedType.TypeKind == TypeKind.Error) ? null : mappedType, cancellationToken);
+		if (!parser.mapped)
 		{
-			return recordParser.EmptyModel() with
+			return parser.EmptyModel() with
 			{
 				Skip = true
 			};
 		}
-		return recordParser.Build();
+		return parser.Build();
 	}
 
 	private RecordModel EmptyModel()
 	{
-		StringBuilder stringBuilder = new StringBuilder();
+		StringBuilder hintName = new StringBuilder();
 		// Every character that is not a letter, digit or dot becomes '_' so the name is a valid
 		// file hint name; for example "Outer<T>" becomes "Outer_T_".
-		foreach (char item in host.ToDisplayString().Select((char c) => (!char.IsLetterOrDigit(c) && c != '.') ? '_' : c))
+		foreach (char character in host.ToDisplayString().Select((char c) => (!char.IsLetterOrDigit(c) && c != '.') ? '_' : c))
 		{
-			stringBuilder.Append(item);
+			hintName.Append(character);
 		}
-		stringBuilder.Append(".CsvRecord.g.cs");
-		return new RecordModel(host.ContainingNamespace.IsGlobalNamespace ? null : host.ContainingNamespace.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat).Substring("global::".Length), EquatableArray<string>.Empty, "partial " + Keyword(syntax) + " " + syntax.Identifier.Text, type.Name, Display(type), Display(host), stringBuilder.ToString(), EquatableArray<ColumnModel>.Empty, EquatableArray<MemberModel>.Empty, EquatableArray<ArgumentModel>.Empty, EquatableArray<AssignmentModel>.Empty, EquatableArray<AssignmentModel>.Empty, EquatableArray<StepModel>.Empty, EquatableArray<EnumModel>.Empty, EquatableArray<NullMatcherModel>.Empty, EquatableArray<BooleanModel>.Empty, EquatableArray<ConverterModel>.Empty, EquatableArray<CultureModel>.Empty, EquatableArray<NestedModel>.Empty, EquatableArray<FormatArrayModel>.Empty, EquatableArray<ValidatorModel>.Empty, EquatableArray<CollectionModel>.Empty, EquatableArray<int>.Empty, NeedsProvider: false, Refillable: false, null, WriterModel.Empty, EquatableArray<DiagnosticInfo>.Empty);
+		hintName.Append(".CsvRecord.g.cs");
+		return new RecordModel(host.ContainingNamespace.IsGlobalNamespace ? null : host.ContainingNamespace.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat).Substring("global::".Length), EquatableArray<string>.Empty, "partial " + Keyword(syntax) + " " + syntax.Identifier.Text, type.Name, Display(type), Display(host), hintName.ToString(), EquatableArray<ColumnModel>.Empty, EquatableArray<MemberModel>.Empty, EquatableArray<ArgumentModel>.Empty, EquatableArray<AssignmentModel>.Empty, EquatableArray<AssignmentModel>.Empty, EquatableArray<StepModel>.Empty, EquatableArray<EnumModel>.Empty, EquatableArray<NullMatcherModel>.Empty, EquatableArray<BooleanModel>.Empty, EquatableArray<ConverterModel>.Empty, EquatableArray<CultureModel>.Empty, EquatableArray<NestedModel>.Empty, EquatableArray<FormatArrayModel>.Empty, EquatableArray<ValidatorModel>.Empty, EquatableArray<CollectionModel>.Empty, EquatableArray<int>.Empty, NeedsProvider: false, Refillable: false, null, WriterModel.Empty, EquatableArray<DiagnosticInfo>.Empty);
 	}
 
 	private RecordModel Build()
 	{
-		List<string> list = new List<string>();
+		List<string> containers = new List<string>();
 		RecordModel result = EmptyModel();
 		// Records below C# 9 are rejected at once and the rest of the model is left empty.
 		if (((CSharpParseOptions)syntax.SyntaxTree.Options).LanguageVersion < LanguageVersion.CSharp9)
@@ -289,19 +289,19 @@ internal sealed class RecordParser
 		}
 		if (!mapped)
 		{
-			AttributeData? attributeData = Attribute(type, converterAttribute);
-			if (attributeData != null)
+			AttributeData? converter = Attribute(type, converterAttribute);
+			if (converter != null)
 			{
 				// A type that has both [CsvRecord] and its own [CsvConverter] is rejected; the
 				// converter location is used when the attribute has syntax.
-				Report(Diagnostics.InvalidConverter, AttributeLocation(attributeData, syntax.Identifier.GetLocation()), type.Name, ConverterName(attributeData), "the type has [CsvRecord], whose generated mapper would replace it; remove one of the two attributes");
+				Report(Diagnostics.InvalidConverter, AttributeLocation(converter, syntax.Identifier.GetLocation()), type.Name, ConverterName(converter), "the type has [CsvRecord], whose generated mapper would replace it; remove one of the two attributes");
 				return result with
 				{
 					Diagnostics = diagnostics.ToEquatableArray()
 				};
 			}
 		}
-		CheckDeclaration(list);
+		CheckDeclaration(containers);
 		if (mapped)
 		{
 			CheckMappedType();
@@ -316,8 +316,8 @@ internal sealed class RecordParser
 			};
 		}
 		string? problem;
-		IMethodSymbol? method = ChooseConstructor(type, out problem);
-		if (method == null)
+		IMethodSymbol? constructor = ChooseConstructor(type, out problem);
+		if (constructor == null)
 		{
 			Report(Diagnostics.NoConstructor, syntax.Identifier.GetLocation(), type.Name, problem!);
 			return result with
@@ -325,40 +325,31 @@ internal sealed class RecordParser
 				Diagnostics = diagnostics.ToEquatableArray()
 			};
 		}
-		List<ArgumentModel> list2 = new List<ArgumentModel>();
+		List<ArgumentModel> arguments = new List<ArgumentModel>();
 		// Parameter names are compared case-insensitively, so a property "Name" is treated as set
 		// by a parameter "name" and is skipped later.
-		HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		foreach (IParameterSymbol parameter in method.Parameters)
+		HashSet<string> parameterNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		foreach (IParameterSymbol parameter in constructor.Parameters)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
-			hashSet.Add(parameter.Name);
+			parameterNames.Add(parameter.Name);
 			ISymbol? member = FindMember(parameter.Name);
 			string display = type.Name + "." + (member?.Name ?? parameter.Name);
-			ISymbol? symbol;
-			if (mapped)
-			{
-				symbol = MirrorOf(parameter.Name, ignoreCase: true);
-			}
-			else
-			{
-				symbol = parameter;
-			}
-			ISymbol? symbol2 = symbol;
-			Location location = LocationOf(parameter, symbol2);
-			MemberSettings memberSettings = (mapped ? Settings(symbol2, null, parameter.Name) : Settings(parameter, member, parameter.Name));
-			string? access = ((memberSettings.Constant == null) ? WriteAccess(member, display, parameter.Name) : null);
-			bool optional = memberSettings.Optional || parameter.HasExplicitDefaultValue;
+			ISymbol? source = mapped ? MirrorOf(parameter.Name, ignoreCase: true) : parameter;
+			Location location = LocationOf(parameter, source);
+			MemberSettings settings = (mapped ? Settings(source, null, parameter.Name) : Settings(parameter, member, parameter.Name));
+			string? access = ((settings.Constant == null) ? WriteAccess(member, display, parameter.Name) : null);
+			bool optional = settings.Optional || parameter.HasExplicitDefaultValue;
 			// owner is the index the member about to be added will have in members. Every model
 			// produced while reading it is tagged with this index, even when the member is dropped
 			// after an error.
 			owner = members.Count;
 			// The advice is swapped only while this parameter is read, because a constructor
 			// parameter cannot take [CsvIgnore]. It is restored before member reading starts.
-			unsupportedAdvice = ParameterAdvice(method, member?.Name ?? parameter.Name);
-			string? text = MemberValue(parameter.Type, memberSettings, display, location, access, 0, 0, optional, out var column);
+			unsupportedAdvice = ParameterAdvice(constructor, member?.Name ?? parameter.Name);
+			string? value = MemberValue(parameter.Type, settings, display, location, access, 0, 0, optional, out var column);
 			unsupportedAdvice = MemberAdvice;
-			if (text == null)
+			if (value == null)
 			{
 				continue;
 			}
@@ -367,100 +358,99 @@ internal sealed class RecordParser
 			{
 				// Optional parameters read their column only when the header lookup found it
 				// (field >= 0); otherwise they get the declared default or default(T).
-				text = Field(column) + " >= 0 ? " + Parenthesize(text) + " : " + fallback;
+				value = Field(column) + " >= 0 ? " + Parenthesize(value) + " : " + fallback;
 			}
-			list2.Add(new ArgumentModel(text, ProjectionFallback(parameter, text, fallback), owner));
-			members.Add(MemberOf(member?.Name ?? parameter.Name, parameter.Type, memberSettings, optional, parameter: true));
+			arguments.Add(new ArgumentModel(value, ProjectionFallback(parameter, value, fallback), owner));
+			members.Add(MemberOf(member?.Name ?? parameter.Name, parameter.Type, settings, optional, parameter: true));
 		}
-		List<AssignmentModel> list3 = new List<AssignmentModel>();
-		List<AssignmentModel> list4 = new List<AssignmentModel>();
+		List<AssignmentModel> initializers = new List<AssignmentModel>();
+		List<AssignmentModel> assignments = new List<AssignmentModel>();
 		// Refillable needs a class created through a parameterless constructor; an init-only
 		// member found later clears it, since such a member can only be set when the object is
 		// created.
-		bool flag = type.TypeKind == TypeKind.Class && method.Parameters.Length == 0;
-		bool flag2 = setsRequiredMembers != null && method.GetAttributes().Any((AttributeData a) => Is(a.AttributeClass, setsRequiredMembers));
-		foreach (var (symbol3, source) in Members())
+		bool refillable = type.TypeKind == TypeKind.Class && constructor.Parameters.Length == 0;
+		bool setsRequired = setsRequiredMembers != null && constructor.GetAttributes().Any((AttributeData a) => Is(a.AttributeClass, setsRequiredMembers));
+		foreach (var (member, place) in Members())
 		{
 			cancellationToken.ThrowIfCancellationRequested();
-			string display2 = type.Name + "." + symbol3.Name;
-			ISymbol? source2 = SourceOf(symbol3);
-			Location location2 = LocationOf(symbol3, source2);
-			bool required = symbol3 is IPropertySymbol { IsRequired: true } || symbol3 is IFieldSymbol { IsRequired: true };
-			if (Attribute(source2, ignoreAttribute) != null)
+			string display = type.Name + "." + member.Name;
+			ISymbol? source = SourceOf(member);
+			Location location = LocationOf(member, source);
+			bool required = member is IPropertySymbol { IsRequired: true } || member is IFieldSymbol { IsRequired: true };
+			if (Attribute(source, ignoreAttribute) != null)
 			{
 				// An ignored required member is skipped only when the constructor has
 				// [SetsRequiredMembers]; otherwise the object could not be initialised, so it is
 				// reported.
-				if (flag2 || !required)
+				if (setsRequired || !required)
 				{
 					continue;
 				}
-				Report(Diagnostics.RequiredIgnored, location2, display2);
+				Report(Diagnostics.RequiredIgnored, location, display);
 			}
 			else
 			{
-				if (hashSet.Contains(symbol3.Name))
+				if (parameterNames.Contains(member.Name))
 				{
 					continue;
 				}
-				IPropertySymbol? property;
-				ITypeSymbol type2;
-				bool flag3;
-				bool flag4;
-				if ((property = symbol3 as IPropertySymbol) != null)
+				ITypeSymbol memberType;
+				bool settable;
+				bool initOnly;
+				if (member is IPropertySymbol property)
 				{
-					type2 = property.Type;
-					IMethodSymbol? method2 = Setter(property);
+					memberType = property.Type;
+					IMethodSymbol? setter = Setter(property);
 					// A non-public setter is accepted when the member has [CsvColumn], as long as
 					// the generated code can reach it from the host type.
-					flag3 = method2 != null && compilation.IsSymbolAccessibleWithin(method2, host) && (Attribute(source2, columnAttribute) != null || IsVisible(method2.DeclaredAccessibility));
-					flag4 = method2?.IsInitOnly ?? false;
+					settable = setter != null && compilation.IsSymbolAccessibleWithin(setter, host) && (Attribute(source, columnAttribute) != null || IsVisible(setter.DeclaredAccessibility));
+					initOnly = setter?.IsInitOnly ?? false;
 				}
 				else
 				{
-					IFieldSymbol fieldSymbol = (IFieldSymbol)symbol3;
-					type2 = fieldSymbol.Type;
-					flag3 = !fieldSymbol.IsReadOnly && !fieldSymbol.IsConst;
-					flag4 = false;
+					IFieldSymbol field = (IFieldSymbol)member;
+					memberType = field.Type;
+					settable = !field.IsReadOnly && !field.IsConst;
+					initOnly = false;
 				}
-				if (!flag3)
+				if (!settable)
 				{
-					if (Attribute(source2, columnAttribute) != null)
+					if (Attribute(source, columnAttribute) != null)
 					{
-						Report(Diagnostics.NotSettable, location2, display2);
+						Report(Diagnostics.NotSettable, location, display);
 					}
 					continue;
 				}
-				if (flag4)
+				if (initOnly)
 				{
-					flag = false;
+					refillable = false;
 				}
-				MemberSettings memberSettings2 = Settings(source2, null, symbol3.Name);
-				string name = Escape(symbol3.Name);
-				string? access2 = ((memberSettings2.Constant == null) ? WriteAccess(symbol3, display2, symbol3.Name) : null);
+				MemberSettings settings = Settings(source, null, member.Name);
+				string name = Escape(member.Name);
+				string? access = ((settings.Constant == null) ? WriteAccess(member, display, member.Name) : null);
 				owner = members.Count;
 				// Group 1 puts settable members after constructor parameters (group 0) in the
 				// written output.
-				string? text2 = MemberValue(type2, memberSettings2, display2, location2, access2, 1, Depth(source.ContainingType), memberSettings2.Optional, out var column2);
-				if (text2 != null)
+				string? value = MemberValue(memberType, settings, display, location, access, 1, Depth(place.ContainingType), settings.Optional, out var column);
+				if (value != null)
 				{
-					bool requireInit = flag4 || required;
+					bool requireInit = initOnly || required;
 					// Required and init-only members must go in the object initializer, so an
 					// optional one there gets an inline column check. Other optional members are
 					// assigned afterwards, only when their column exists.
-					if (!memberSettings2.Optional || column2 < 0)
+					if (!settings.Optional || column < 0)
 					{
-						list3.Add(new AssignmentModel(name, text2, column2, owner, MustInitialize: requireInit));
+						initializers.Add(new AssignmentModel(name, value, column, owner, MustInitialize: requireInit));
 					}
 					else if (requireInit)
 					{
-						list3.Add(new AssignmentModel(name, Field(column2) + " >= 0 ? " + Parenthesize(text2) + " : " + Default(type2), column2, owner, MustInitialize: true));
+						initializers.Add(new AssignmentModel(name, Field(column) + " >= 0 ? " + Parenthesize(value) + " : " + Default(memberType), column, owner, MustInitialize: true));
 					}
 					else
 					{
-						list4.Add(new AssignmentModel(name, text2, column2, owner, MustInitialize: false));
+						assignments.Add(new AssignmentModel(name, value, column, owner, MustInitialize: false));
 					}
-					members.Add(MemberOf(symbol3.Name, type2, memberSettings2, memberSettings2.Optional, parameter: false));
+					members.Add(MemberOf(member.Name, memberType, settings, settings.Optional, parameter: false));
 				}
 			}
 		}
@@ -468,19 +458,19 @@ internal sealed class RecordParser
 		{
 			// Runs after the members have been read, so a map class member that matches nothing is
 			// reported only once.
-			CheckMirrors(method);
+			CheckMirrors(constructor);
 		}
-		EquatableArray<int> equatableArray = Layout();
-		OptionsModel? options = Options(equatableArray);
+		EquatableArray<int> layout = Layout();
+		OptionsModel? options = Options(layout);
 		WriterModel writer = BuildWriter();
 		return result with
 		{
-			Containers = list.ToEquatableArray(),
+			Containers = containers.ToEquatableArray(),
 			Columns = columns.ToEquatableArray(),
 			Members = members.ToEquatableArray(),
-			Arguments = list2.ToEquatableArray(),
-			Initializers = list3.ToEquatableArray(),
-			Assignments = list4.ToEquatableArray(),
+			Arguments = arguments.ToEquatableArray(),
+			Initializers = initializers.ToEquatableArray(),
+			Assignments = assignments.ToEquatableArray(),
 			Steps = steps.ToEquatableArray(),
 			Enums = enums.ToEquatableArray(),
 			NullMatchers = nullMatchers.ToEquatableArray(),
@@ -494,9 +484,9 @@ internal sealed class RecordParser
 			FormatArrays = formatArrays.ToEquatableArray(),
 			Validators = validators.ToEquatableArray(),
 			Collections = collections.ToEquatableArray(),
-			FieldWidths = equatableArray,
+			FieldWidths = layout,
 			NeedsProvider = needsProvider,
-			Refillable = flag,
+			Refillable = refillable,
 			Options = options,
 			Writer = writer,
 			Diagnostics = diagnostics.ToEquatableArray()
@@ -509,8 +499,8 @@ internal sealed class RecordParser
 		// collections read by name (Index < 0). Constants, nested records and indexed collections
 		// have none.
 		EquatableArray<string> alternates = ((memberKind == "Column" || (memberKind == "Collection" && settings.Index < 0)) ? new EquatableArray<string>(new string[1] { settings.Name }.Concat(settings.AlternateNames).ToArray()) : EquatableArray<string>.Empty);
-		bool flag = memberKind == "Column" || memberKind == "Collection";
-		int index = (flag ? settings.Index : (-1));
+		bool byColumn = memberKind == "Column" || memberKind == "Collection";
+		int index = (byColumn ? settings.Index : (-1));
 		return new MemberModel(name, Display(memberType), memberKind, alternates, index, optional, parameter);
 	}
 
@@ -545,41 +535,41 @@ internal sealed class RecordParser
 		if (constant != null)
 		{
 			memberKind = "Constant";
-			string text = DefaultLiteral(constant, memberType, display, location, "[CsvConstant]") ?? Default(memberType);
-			AddWrite(group, depth, "((" + DisplayNullable(memberType) + ")(" + text + "))", memberType, settings, display);
-			return text;
+			string constantValue = DefaultLiteral(constant, memberType, display, location, "[CsvConstant]") ?? Default(memberType);
+			AddWrite(group, depth, "((" + DisplayNullable(memberType) + ")(" + constantValue + "))", memberType, settings, display);
+			return constantValue;
 		}
 		// The assembly converter is applied before the nested check because NestedValue skips any
 		// member that has a converter.
 		ApplyAssemblyConverter(settings, memberType);
-		string? text2 = NestedValue(memberType, settings, display, location, out var nestedField);
-		if (text2 != null)
+		string? nestedValue = NestedValue(memberType, settings, display, location, out var nestedField);
+		if (nestedValue != null)
 		{
 			memberKind = "Nested";
 			AddNestedWrite(group, depth, access, memberType, nestedField);
-			string? text3 = Validated(text2, memberType, settings, display, location);
-			steps.Add(new StepModel(display, text3, -1, nestedField, null, owner));
-			return text3;
+			string? validatedNested = Validated(nestedValue, memberType, settings, display, location);
+			steps.Add(new StepModel(display, validatedNested, -1, nestedField, null, owner));
+			return validatedNested;
 		}
-		string? text4 = CollectionValue(memberType, settings, display, location, access, group, depth, out var finder);
-		if (text4 != null)
+		string? collectionValue = CollectionValue(memberType, settings, display, location, access, group, depth, out var finder);
+		if (collectionValue != null)
 		{
 			memberKind = "Collection";
-			string? text5 = Validated(text4, memberType, settings, display, location);
-			steps.Add(new StepModel(display, (text5 == text4) ? null : text5, -1, null, finder, owner));
-			return text5;
+			string? validatedCollection = Validated(collectionValue, memberType, settings, display, location);
+			steps.Add(new StepModel(display, (validatedCollection == collectionValue) ? null : validatedCollection, -1, null, finder, owner));
+			return validatedCollection;
 		}
 		column = AddColumn(settings, optional, display, location);
-		string? text6 = ReadMember(memberType, Field(column), settings, display, location);
-		if (text6 == null)
+		string? value = ReadMember(memberType, Field(column), settings, display, location);
+		if (value == null)
 		{
 			Report(Diagnostics.UnsupportedMemberType, location, display, memberType.ToDisplayString(), unsupportedAdvice!);
 			return null;
 		}
 		AddWrite(group, depth, access, memberType, settings, display);
-		text6 = Validated(text6, memberType, settings, display, location);
-		steps.Add(new StepModel(display, text6, column, null, null, owner));
-		return text6;
+		value = Validated(value, memberType, settings, display, location);
+		steps.Add(new StepModel(display, value, column, null, null, owner));
+		return value;
 	}
 
 	private void ApplyAssemblyConverter(MemberSettings settings, ITypeSymbol memberType)
@@ -588,11 +578,11 @@ internal sealed class RecordParser
 		// values or culture of its own.
 		if (settings.Converter == null && settings.Format == null && settings.Booleans == null && settings.Culture == null)
 		{
-			ITypeSymbol? arg = (IsNullable(memberType) ? ((INamedTypeSymbol)memberType).TypeArguments[0] : null);
+			ITypeSymbol? underlying = (IsNullable(memberType) ? ((INamedTypeSymbol)memberType).TypeArguments[0] : null);
 			// A Nullable<T> member also picks up a converter registered for T.
-			if (assemblyConverters.TryGetValue(memberType, out var value) || (arg != null && assemblyConverters.TryGetValue(arg, out value)))
+			if (assemblyConverters.TryGetValue(memberType, out var converter) || (underlying != null && assemblyConverters.TryGetValue(underlying, out converter)))
 			{
-				settings.Converter = value;
+				settings.Converter = converter;
 			}
 		}
 	}
@@ -639,35 +629,35 @@ internal sealed class RecordParser
 	private string? CollectionValue(ITypeSymbol memberType, MemberSettings settings, string display, Location location, string? access, int group, int depth, out string? finder)
 	{
 		ITypeSymbol element;
-		string? text = CollectionKind(memberType, out element);
+		string? kind = CollectionKind(memberType, out element);
 		finder = null;
-		if (text != null)
+		if (kind != null)
 		{
-			object? obj = settings.Converter?.ConstructorArguments.FirstOrDefault().Value;
+			object? converterType = settings.Converter?.ConstructorArguments.FirstOrDefault().Value;
 			// A converter for the whole collection type makes it a plain converted column, so
 			// collection handling applies only when there is no such converter.
-			if (!(obj is INamedTypeSymbol) || !Implements((INamedTypeSymbol)obj, memberType))
+			if (!(converterType is INamedTypeSymbol converter) || !Implements(converter, memberType))
 			{
-				Location location2 = AttributeLocation(settings.Column, location);
+				Location columnLocation = AttributeLocation(settings.Column, location);
 				if (settings.Width != 0 || settings.NameIndex != 0 || settings.Prefix != null)
 				{
-					Report(Diagnostics.AttributeDoesNotApply, location2, display, "[CsvColumn] with Width, NameIndex or Prefix", "the member is a collection");
+					Report(Diagnostics.AttributeDoesNotApply, columnLocation, display, "[CsvColumn] with Width, NameIndex or Prefix", "the member is a collection");
 				}
-				if (text == "dictionary" && settings.Index < 0)
+				if (kind == "dictionary" && settings.Index < 0)
 				{
-					Report(Diagnostics.InvalidAttributeArgument, location2, display, "[CsvColumn]", "a dictionary needs an Index: its keys are the header names of its columns, from Index to EndIndex");
+					Report(Diagnostics.InvalidAttributeArgument, columnLocation, display, "[CsvColumn]", "a dictionary needs an Index: its keys are the header names of its columns, from Index to EndIndex");
 					// After an argument error the value becomes "default!" so reading continues
 					// with no collection model.
 					return "default!";
 				}
 				if (settings.Index >= 0 && settings.EndIndex >= 0 && settings.EndIndex < settings.Index)
 				{
-					Report(Diagnostics.InvalidAttributeArgument, location2, display, "[CsvColumn]", "EndIndex is before Index");
+					Report(Diagnostics.InvalidAttributeArgument, columnLocation, display, "[CsvColumn]", "EndIndex is before Index");
 					return "default!";
 				}
 				// Element settings carry no Index, Width, Prefix or Validate; those belong to the
 				// collection itself.
-				MemberSettings obj2 = new MemberSettings
+				MemberSettings elementSettings = new MemberSettings
 				{
 					Name = settings.Name,
 					Format = settings.Format,
@@ -677,24 +667,24 @@ internal sealed class RecordParser
 					Default = settings.Default,
 					Culture = settings.Culture
 				};
-				ApplyAssemblyConverter(obj2, element);
+				ApplyAssemblyConverter(elementSettings, element);
 				// Elements are read from a variable "i" that the generated collection reader
 				// supplies for each column.
-				string? text2 = ReadMember(element, "i", obj2, display, location);
-				if (text2 == null)
+				string? elementValue = ReadMember(element, "i", elementSettings, display, location);
+				if (elementValue == null)
 				{
 					Report(Diagnostics.UnsupportedMemberType, location, display, memberType.ToDisplayString(), unsupportedAdvice!);
 					return "default!";
 				}
-				string text3 = collections.Count.ToString(CultureInfo.InvariantCulture);
-				string text4 = "ReadCollection" + text3;
+				string number = collections.Count.ToString(CultureInfo.InvariantCulture);
+				string method = "ReadCollection" + number;
 				// Collections read by name need a header column list; indexed dictionaries need a
 				// key list; indexed arrays and lists need neither.
-				string? item = ((settings.Index < 0) ? ("columns" + text3) : ((text != "dictionary") ? null : ("keys" + text3)));
-				collections.Add(new CollectionModel(text4, DisplayNullable(memberType), DisplayNullable(element), text, item, (settings.Index < 0) ? new EquatableArray<string>(new string[1] { settings.Name }.Concat(settings.AlternateNames).ToArray()) : EquatableArray<string>.Empty, settings.Optional, settings.Index, settings.EndIndex, text2, display, owner));
-				finder = "Find" + text4;
-				AddCollectionWrite(group, depth, access, text, memberType, element, settings, obj2, display);
-				return text4 + "(reader)";
+				string? namesField = ((settings.Index < 0) ? ("columns" + number) : ((kind != "dictionary") ? null : ("keys" + number)));
+				collections.Add(new CollectionModel(method, DisplayNullable(memberType), DisplayNullable(element), kind, namesField, (settings.Index < 0) ? new EquatableArray<string>(new string[1] { settings.Name }.Concat(settings.AlternateNames).ToArray()) : EquatableArray<string>.Empty, settings.Optional, settings.Index, settings.EndIndex, elementValue, display, owner));
+				finder = "Find" + method;
+				AddCollectionWrite(group, depth, access, kind, memberType, element, settings, elementSettings, display);
+				return method + "(reader)";
 			}
 		}
 		return null;
@@ -716,32 +706,32 @@ internal sealed class RecordParser
 		}
 		else
 		{
-			string text = "items" + writeColumns.Count.ToString(CultureInfo.InvariantCulture);
-			string text2 = DisplayNullable(element);
-			string text3 = "global::System.Collections.Generic.IReadOnlyList<" + text2 + ">";
+			string items = "items" + writeColumns.Count.ToString(CultureInfo.InvariantCulture);
+			string elementName = DisplayNullable(element);
+			string readOnlyList = "global::System.Collections.Generic.IReadOnlyList<" + elementName + ">";
 			// Arrays, List<T> and IReadOnlyList<T> are indexed directly; other sequences are cast
 			// to IReadOnlyList<T> or copied into a List<T> before writing.
-			bool flag = memberType is IArrayTypeSymbol || (memberType is INamedTypeSymbol namedTypeSymbol && (Is(namedTypeSymbol.OriginalDefinition, listType) || namedTypeSymbol.OriginalDefinition.SpecialType == SpecialType.System_Collections_Generic_IReadOnlyList_T));
-			string text4 = (flag ? access : (access + " as " + text3 + " ?? (" + access + " == null ? null : new global::System.Collections.Generic.List<" + text2 + ">(" + access + "))"));
+			bool indexable = memberType is IArrayTypeSymbol || (memberType is INamedTypeSymbol namedTypeSymbol && (Is(namedTypeSymbol.OriginalDefinition, listType) || namedTypeSymbol.OriginalDefinition.SpecialType == SpecialType.System_Collections_Generic_IReadOnlyList_T));
+			string source = (indexable ? access : (access + " as " + readOnlyList + " ?? (" + access + " == null ? null : new global::System.Collections.Generic.List<" + elementName + ">(" + access + "))"));
 			// One write column per index. Index 2 to EndIndex 4 gives three columns at indexes 2,
 			// 3 and 4, each written empty when the collection is null or too short.
 			for (int i = 0; i <= settings.EndIndex - settings.Index; i++)
 			{
-				string text5 = i.ToString(CultureInfo.InvariantCulture);
-				List<string> list = new List<string>();
+				string position = i.ToString(CultureInfo.InvariantCulture);
+				List<string> lines = new List<string>();
 				if (i == 0)
 				{
-					list.Add(text3 + "? " + text + " = " + text4 + ";");
+					lines.Add(readOnlyList + "? " + items + " = " + source + ";");
 				}
-				list.Add("if (" + text + " != null && " + text + ".Count > " + text5 + ")");
-				list.Add("{");
-				list.AddRange(WriteLines(element, text + "[" + text5 + "]", elementSettings, text + "_" + text5).Select((string l) => "\t" + l));
-				list.Add("}");
-				list.Add("else");
-				list.Add("{");
-				list.Add("\twriter.WriteField(global::System.ReadOnlySpan<char>.Empty);");
-				list.Add("}");
-				writeColumns.Add(new WriteColumnInfo(group, depth, settings.Index + i, 0, new WriteColumnModel(settings.Name, null, list.ToEquatableArray()), display));
+				lines.Add("if (" + items + " != null && " + items + ".Count > " + position + ")");
+				lines.Add("{");
+				lines.AddRange(WriteLines(element, items + "[" + position + "]", elementSettings, items + "_" + position).Select((string l) => "\t" + l));
+				lines.Add("}");
+				lines.Add("else");
+				lines.Add("{");
+				lines.Add("\t" + EmptyField);
+				lines.Add("}");
+				writeColumns.Add(new WriteColumnInfo(group, depth, settings.Index + i, 0, new WriteColumnModel(settings.Name, null, lines.ToEquatableArray()), display));
 			}
 		}
 	}
@@ -764,22 +754,22 @@ internal sealed class RecordParser
 			// A missing validator is reported and the value is read unvalidated.
 			return value;
 		}
-		string text = "Validate" + validators.Count.ToString(CultureInfo.InvariantCulture);
-		validators.Add(new ValidatorModel(text, DisplayNullable(memberType), Display(host) + "." + Escape(method.Name), message, display));
-		return text + "(reader, " + value + ")";
+		string validator = "Validate" + validators.Count.ToString(CultureInfo.InvariantCulture);
+		validators.Add(new ValidatorModel(validator, DisplayNullable(memberType), Display(host) + "." + Escape(method.Name), message, display));
+		return validator + "(reader, " + value + ")";
 	}
 
 	private OptionsModel? Options(EquatableArray<int> layout)
 	{
-		AttributeData? attributeData = Attribute(host, optionsAttribute);
-		if (attributeData == null)
+		AttributeData? attribute = Attribute(host, optionsAttribute);
+		if (attribute == null)
 		{
 			return null;
 		}
-		List<string> list = new List<string>();
-		List<string> list2 = new List<string>();
-		bool flag = false;
-		foreach (KeyValuePair<string, TypedConstant> namedArgument in attributeData.NamedArguments)
+		List<string> readerOptions = new List<string>();
+		List<string> writerOptions = new List<string>();
+		bool fixedWidth = false;
+		foreach (KeyValuePair<string, TypedConstant> namedArgument in attribute.NamedArguments)
 		{
 			TypedConstant t = namedArgument.Value;
 			switch (namedArgument.Key)
@@ -792,62 +782,61 @@ internal sealed class RecordParser
 				{
 					continue;
 				}
-				// Separator, Escape and CommentPrefix go to both lists: list holds reader options
-				// and list2 holds writer options.
-				list.Add(namedArgument.Key + " = " + SymbolDisplay.FormatLiteral(c, quote: true));
-				list2.Add(namedArgument.Key + " = " + SymbolDisplay.FormatLiteral(c, quote: true));
+				// Separator, Escape and CommentPrefix go to both the reader and the writer options.
+				readerOptions.Add(namedArgument.Key + " = " + SymbolDisplay.FormatLiteral(c, quote: true));
+				writerOptions.Add(namedArgument.Key + " = " + SymbolDisplay.FormatLiteral(c, quote: true));
 				continue;
 			}
 			case "HasHeader":
 			{
-				if (!(t.Value is bool flag5))
+				if (!(t.Value is bool hasHeader))
 				{
 					continue;
 				}
-				list.Add("HasHeader = " + (flag5 ? "true" : "false"));
-				list2.Add("HasHeader = " + (flag5 ? "true" : "false"));
+				readerOptions.Add("HasHeader = " + (hasHeader ? "true" : "false"));
+				writerOptions.Add("HasHeader = " + (hasHeader ? "true" : "false"));
 				continue;
 			}
 			case "TrimWhitespace":
-				if (!(t.Value is bool flag6))
+				if (!(t.Value is bool trim))
 				{
 					continue;
 				}
 				// TrimWhitespace applies to reading only.
-				list.Add("TrimWhitespace = " + (flag6 ? "true" : "false"));
+				readerOptions.Add("TrimWhitespace = " + (trim ? "true" : "false"));
 				continue;
 			case "Mode":
 			{
-				if (!(t.Value is int num))
+				if (!(t.Value is int mode))
 				{
 					continue;
 				}
-				string text2 = "Mode = (global::CsvHelper.CsvMode)(" + num.ToString(CultureInfo.InvariantCulture) + ")";
-				list.Add(text2);
-				list2.Add(text2);
+				string option = "Mode = (global::CsvHelper.CsvMode)(" + mode.ToString(CultureInfo.InvariantCulture) + ")";
+				readerOptions.Add(option);
+				writerOptions.Add(option);
 				// Fixed-width mode is detected by comparing the value with the FixedWidth field on
 				// the enum type, not by a hard-coded number.
-				flag = t.Type?.GetMembers("FixedWidth").OfType<IFieldSymbol>().FirstOrDefault()?.ConstantValue is int num2 && num2 == num;
+				fixedWidth = t.Type?.GetMembers("FixedWidth").OfType<IFieldSymbol>().FirstOrDefault()?.ConstantValue is int fixedWidthMode && fixedWidthMode == mode;
 				continue;
 			}
 			case "NewLine":
 			{
-				if (!(t.Value is string text))
+				if (!(t.Value is string newLine))
 				{
 					continue;
 				}
-				list2.Add("NewLine = " + Quote(text));
+				writerOptions.Add("NewLine = " + Quote(newLine));
 				continue;
 			}
 			case "Culture":
 			{
-				if (!(t.Value is string text3))
+				if (!(t.Value is string culture))
 				{
 					continue;
 				}
-				string text4 = "FormatProvider = global::System.Globalization.CultureInfo.GetCultureInfo(" + Quote(text3) + ")";
-				list.Add(text4);
-				list2.Add(text4);
+				string provider = "FormatProvider = global::System.Globalization.CultureInfo.GetCultureInfo(" + Quote(culture) + ")";
+				readerOptions.Add(provider);
+				writerOptions.Add(provider);
 				continue;
 			}
 			case "NullValues":
@@ -859,39 +848,39 @@ internal sealed class RecordParser
 			}
 			if (!t.IsNull)
 			{
-				string[] array = Strings(t);
-				list.Add(namedArgument.Key + " = new string[] { " + string.Join(", ", array.Select(Quote)) + " }");
-				if (array.Length != 0)
+				string[] values = Strings(t);
+				readerOptions.Add(namedArgument.Key + " = new string[] { " + string.Join(", ", values.Select(Quote)) + " }");
+				if (values.Length != 0)
 				{
 					// The writer takes one value per kind: "NullValues" becomes "NullValue = "
 					// with the first entry, and likewise TrueValue and FalseValue.
-					list2.Add(namedArgument.Key.Substring(0, namedArgument.Key.Length - 1) + " = " + Quote(array[0]));
+					writerOptions.Add(namedArgument.Key.Substring(0, namedArgument.Key.Length - 1) + " = " + Quote(values[0]));
 				}
 			}
 		}
 		// Field widths are emitted only in fixed-width mode and only when Layout succeeded.
-		if (flag && layout.Length > 0)
+		if (fixedWidth && layout.Length > 0)
 		{
-			string text5 = "FieldWidths = new int[] { " + string.Join(", ", layout.Select((int w) => w.ToString(CultureInfo.InvariantCulture))) + " }";
-			list.Add(text5);
-			list2.Add(text5);
+			string widths = "FieldWidths = new int[] { " + string.Join(", ", layout.Select((int w) => w.ToString(CultureInfo.InvariantCulture))) + " }";
+			readerOptions.Add(widths);
+			writerOptions.Add(widths);
 		}
-		return new OptionsModel(list.ToEquatableArray(), list2.ToEquatableArray());
+		return new OptionsModel(readerOptions.ToEquatableArray(), writerOptions.ToEquatableArray());
 	}
 
 	private void CheckDeclaration(List<string> containers)
 	{
 		Location location = syntax.Identifier.GetLocation();
-		bool flag = syntax.Modifiers.Any(SyntaxKind.PartialKeyword);
+		bool allPartial = syntax.Modifiers.Any(SyntaxKind.PartialKeyword);
 		for (TypeDeclarationSyntax? typeDeclarationSyntax = syntax.Parent as TypeDeclarationSyntax; typeDeclarationSyntax != null; typeDeclarationSyntax = typeDeclarationSyntax.Parent as TypeDeclarationSyntax)
 		{
 			// Every enclosing type must be partial as well, since the generated code re-declares
 			// the whole nesting chain.
-			flag &= typeDeclarationSyntax.Modifiers.Any(SyntaxKind.PartialKeyword);
+			allPartial &= typeDeclarationSyntax.Modifiers.Any(SyntaxKind.PartialKeyword);
 			// Inserting at the front keeps the containers ordered from the outermost type inward.
 			containers.Insert(0, "partial " + Keyword(typeDeclarationSyntax) + " " + typeDeclarationSyntax.Identifier.Text);
 		}
-		if (!flag)
+		if (!allPartial)
 		{
 			Report(Diagnostics.NotPartial, location, host.Name);
 		}
@@ -933,38 +922,38 @@ internal sealed class RecordParser
 	{
 		Location location = AttributeLocation(Attribute(host, mapAttribute), syntax.Identifier.GetLocation());
 		string display = type.ToDisplayString();
-		string? text = null;
+		string? problem = null;
 		if (type.TypeKind != TypeKind.Class && type.TypeKind != TypeKind.Struct)
 		{
-			text = "only classes, structs and records can be mapped";
+			problem = "only classes, structs and records can be mapped";
 		}
 		else if (type.IsRefLikeType)
 		{
-			text = "ref structs cannot be type arguments";
+			problem = "ref structs cannot be type arguments";
 		}
 		else if (type.IsAbstract || type.IsStatic)
 		{
-			text = "the type is abstract or static";
+			problem = "the type is abstract or static";
 		}
 		else if (type.IsUnboundGenericType || type.TypeArguments.Any((ITypeSymbol a) => a is ITypeParameterSymbol))
 		{
-			text = "it is an open generic type; map a closed one, such as typeof(Pair<int>)";
+			problem = "it is an open generic type; map a closed one, such as typeof(Pair<int>)";
 		}
 		else if (!compilation.IsSymbolAccessibleWithin(type, host))
 		{
-			text = "the map class cannot access it";
+			problem = "the map class cannot access it";
 		}
 		else if (Attribute(type, recordAttribute) != null || Attribute(type, converterAttribute) != null)
 		{
-			text = "it already has a mapper ([CsvRecord] or [CsvConverter])";
+			problem = "it already has a mapper ([CsvRecord] or [CsvConverter])";
 		}
 		else if (Attribute(host, recordAttribute) != null)
 		{
-			text = "the map class has [CsvRecord] too, whose code would clash with the map's";
+			problem = "the map class has [CsvRecord] too, whose code would clash with the map's";
 		}
-		if (text != null)
+		if (problem != null)
 		{
-			Report(Diagnostics.InvalidRecordMap, location, host.Name, display, text);
+			Report(Diagnostics.InvalidRecordMap, location, host.Name, display, problem);
 		}
 	}
 
@@ -976,18 +965,18 @@ internal sealed class RecordParser
 		{
 			ITypeSymbol mirrorType = TypeOf(mirror);
 			IParameterSymbol? parameter = constructor.Parameters.FirstOrDefault((IParameterSymbol p) => string.Equals(p.Name, mirror.Name, StringComparison.OrdinalIgnoreCase));
-			ISymbol? symbol = FindMember(mirror.Name);
+			ISymbol? member = FindMember(mirror.Name);
 			// A member whose name matches exactly gives the type; otherwise a case-insensitive
 			// parameter match gives it.
-			ITypeSymbol? typeSymbol = ((symbol != null && string.Equals(symbol.Name, mirror.Name, StringComparison.Ordinal)) ? TypeOf(symbol) : parameter?.Type);
+			ITypeSymbol? memberType = ((member != null && string.Equals(member.Name, mirror.Name, StringComparison.Ordinal)) ? TypeOf(member) : parameter?.Type);
 			Location? location = mirror.Locations.FirstOrDefault();
-			if (typeSymbol == null)
+			if (memberType == null)
 			{
 				Report(Diagnostics.InvalidRecordMap, location, host.Name, type.ToDisplayString(), "'" + mirror.Name + "' is not a member or constructor parameter of '" + type.Name + "'");
 			}
-			else if (!SymbolEqualityComparer.Default.Equals(mirrorType, typeSymbol))
+			else if (!SymbolEqualityComparer.Default.Equals(mirrorType, memberType))
 			{
-				Report(Diagnostics.InvalidRecordMap, location, host.Name, type.ToDisplayString(), "'" + host.Name + "." + mirror.Name + "' has type '" + mirrorType.ToDisplayString() + "', but '" + type.Name + "." + mirror.Name + "' has type '" + typeSymbol.ToDisplayString() + "'");
+				Report(Diagnostics.InvalidRecordMap, location, host.Name, type.ToDisplayString(), "'" + host.Name + "." + mirror.Name + "' has type '" + mirrorType.ToDisplayString() + "', but '" + type.Name + "." + mirror.Name + "' has type '" + memberType.ToDisplayString() + "'");
 			}
 		}
 	}
@@ -1035,48 +1024,48 @@ internal sealed class RecordParser
 	private IMethodSymbol? ChooseConstructor(INamedTypeSymbol record, out string? problem)
 	{
 		problem = null;
-		List<IMethodSymbol> source = record.InstanceConstructors.Where((IMethodSymbol c) => Attribute(c, constructorAttribute) != null).ToList();
-		if (source.Count > 1)
+		List<IMethodSymbol> marked = record.InstanceConstructors.Where((IMethodSymbol c) => Attribute(c, constructorAttribute) != null).ToList();
+		if (marked.Count > 1)
 		{
 			problem = "more than one constructor has [CsvConstructor]";
 			return null;
 		}
 		IMethodSymbol method;
-		if (source.Count == 1)
+		if (marked.Count == 1)
 		{
-			method = source[0];
+			method = marked[0];
 		}
 		else
 		{
 			// A copy constructor such as a record's compiler-generated one is excluded; it would
 			// otherwise compete as a one-parameter constructor.
-			List<IMethodSymbol> list = record.InstanceConstructors.Where((IMethodSymbol c) => IsVisible(c.DeclaredAccessibility) && compilation.IsSymbolAccessibleWithin(c, host) && !IsCopyConstructor(c, record)).ToList();
-			IMethodSymbol? methodSymbol = list.FirstOrDefault((IMethodSymbol c) => c.Parameters.Length == 0);
+			List<IMethodSymbol> candidates = record.InstanceConstructors.Where((IMethodSymbol c) => IsVisible(c.DeclaredAccessibility) && compilation.IsSymbolAccessibleWithin(c, host) && !IsCopyConstructor(c, record)).ToList();
+			IMethodSymbol? parameterless = candidates.FirstOrDefault((IMethodSymbol c) => c.Parameters.Length == 0);
 			// An implicit parameterless struct constructor is used only when the struct declares
 			// no other accessible constructor. Otherwise the constructor with the most parameters
 			// is preferred.
-			if (methodSymbol != null && (!record.IsValueType || !methodSymbol.IsImplicitlyDeclared || list.All((IMethodSymbol c) => c.Parameters.Length == 0)))
+			if (parameterless != null && (!record.IsValueType || !parameterless.IsImplicitlyDeclared || candidates.All((IMethodSymbol c) => c.Parameters.Length == 0)))
 			{
-				method = methodSymbol;
+				method = parameterless;
 			}
 			else
 			{
 				// Only the group with the highest parameter count is considered; a tie at that
 				// count cannot be resolved without [CsvConstructor].
-				var groupingSymbol = (from c in list
+				var widest = (from c in candidates
 					where c.Parameters.Length > 0
 					group c by c.Parameters.Length).OrderByDescending((IGrouping<int, IMethodSymbol> g) => g.Key).FirstOrDefault();
-				if (groupingSymbol == null)
+				if (widest == null)
 				{
 					problem = "it has no public or internal constructor";
 					return null;
 				}
-				if (groupingSymbol.Count() > 1)
+				if (widest.Count() > 1)
 				{
-					problem = $"several constructors take {groupingSymbol.Key} parameters; mark one [CsvConstructor]";
+					problem = $"several constructors take {widest.Key} parameters; mark one [CsvConstructor]";
 					return null;
 				}
-				method = groupingSymbol.First();
+				method = widest.First();
 			}
 		}
 		if (method.Parameters.Any((IParameterSymbol p) => p.RefKind is RefKind.Ref or RefKind.Out))
@@ -1103,36 +1092,36 @@ internal sealed class RecordParser
 
 	private string ParameterAdvice(IMethodSymbol constructor, string name)
 	{
-		bool flag = Attribute(constructor, constructorAttribute) != null;
-		string text = (flag ? "the [CsvConstructor] constructor" : "the constructor that creates the records (the one with the most parameters)");
-		string text2 = (mapped ? ("give the map class a stand-in '" + name + "' with a [CsvConverter]") : (flag ? "give the parameter a [CsvConverter], or mark another constructor [CsvConstructor]" : "mark another constructor [CsvConstructor] (it can be private), or give the parameter a [CsvConverter]"));
-		return "it is a parameter of " + text + ", and constructor parameters cannot be ignored; " + text2;
+		bool marked = Attribute(constructor, constructorAttribute) != null;
+		string which = (marked ? "the [CsvConstructor] constructor" : "the constructor that creates the records (the one with the most parameters)");
+		string advice = (mapped ? ("give the map class a stand-in '" + name + "' with a [CsvConverter]") : (marked ? "give the parameter a [CsvConverter], or mark another constructor [CsvConstructor]" : "mark another constructor [CsvConstructor] (it can be private), or give the parameter a [CsvConverter]"));
+		return "it is a parameter of " + which + ", and constructor parameters cannot be ignored; " + advice;
 	}
 
 	private IEnumerable<(ISymbol Member, ISymbol Place)> Members()
 	{
 		List<INamedTypeSymbol> types = DeclaringTypes(type, host).ToList();
 		Dictionary<string, ISymbol> read = new Dictionary<string, ISymbol>(StringComparer.Ordinal);
-		foreach (ISymbol item in types.SelectMany((INamedTypeSymbol t) => t.GetMembers()).Where(IsInstanceMember))
+		foreach (ISymbol symbol in types.SelectMany((INamedTypeSymbol t) => t.GetMembers()).Where(IsInstanceMember))
 		{
-			if (!read.ContainsKey(item.Name))
+			if (!read.ContainsKey(symbol.Name))
 			{
-				read.Add(item.Name, item);
+				read.Add(symbol.Name, symbol);
 			}
 		}
-		foreach (ISymbol item2 in types.SelectMany((INamedTypeSymbol t) => t.GetMembers()).Where(IsInstanceMember))
+		foreach (ISymbol place in types.SelectMany((INamedTypeSymbol t) => t.GetMembers()).Where(IsInstanceMember))
 		{
 			// The first symbol seen for each name wins. Types are walked from the most derived
 			// outward, so a derived member shadows a base member with the same name.
-			ISymbol value = read[item2.Name];
+			ISymbol member = read[place.Name];
 			// Each name is yielded once, at the place where its outermost override is declared
 			// within the walked types. This lets Depth order inherited members by where they are
 			// declared, not where they are overridden.
-			if (!Is(PlaceOf(value, types), item2) || !compilation.IsSymbolAccessibleWithin(value, host) || (!IsVisible(value.DeclaredAccessibility) && Attribute(SourceOf(value), columnAttribute) == null))
+			if (!Is(PlaceOf(member, types), place) || !compilation.IsSymbolAccessibleWithin(member, host) || (!IsVisible(member.DeclaredAccessibility) && Attribute(SourceOf(member), columnAttribute) == null))
 			{
 				continue;
 			}
-			yield return (value, item2);
+			yield return (member, place);
 		}
 	}
 
@@ -1155,17 +1144,17 @@ internal sealed class RecordParser
 
 	private static ISymbol PlaceOf(ISymbol member, List<INamedTypeSymbol> types)
 	{
-		ISymbol symbol = member;
+		ISymbol place = member;
 		// Keeps the last override found in the walked types, which is the base-most declaration
 		// still inside the chain.
-		for (IPropertySymbol? propertySymbol = (member as IPropertySymbol)?.OverriddenProperty; propertySymbol != null; propertySymbol = propertySymbol.OverriddenProperty)
+		for (IPropertySymbol? overridden = (member as IPropertySymbol)?.OverriddenProperty; overridden != null; overridden = overridden.OverriddenProperty)
 		{
-			if (types.Contains(propertySymbol.ContainingType, SymbolEqualityComparer.Default))
+			if (types.Contains(overridden.ContainingType, SymbolEqualityComparer.Default))
 			{
-				symbol = propertySymbol;
+				place = overridden;
 			}
 		}
-		return symbol;
+		return place;
 	}
 
 	private IEnumerable<INamedTypeSymbol> DeclaringTypes(INamedTypeSymbol record, INamedTypeSymbol attributes)
@@ -1187,14 +1176,14 @@ internal sealed class RecordParser
 
 	private ISymbol? FindMember(string name)
 	{
-		for (INamedTypeSymbol? namedTypeSymbol = type; namedTypeSymbol != null; namedTypeSymbol = namedTypeSymbol.BaseType)
+		for (INamedTypeSymbol? current = type; current != null; current = current.BaseType)
 		{
 			// The search goes up the base types and ignores case, so a parameter can bind to an
 			// inherited member.
-			ISymbol? symbol = namedTypeSymbol.GetMembers().FirstOrDefault((ISymbol m) => (m is IPropertySymbol || m is IFieldSymbol) && !m.IsStatic && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-			if (symbol != null)
+			ISymbol? member = current.GetMembers().FirstOrDefault((ISymbol m) => (m is IPropertySymbol || m is IFieldSymbol) && !m.IsStatic && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
+			if (member != null)
 			{
-				return symbol;
+				return member;
 			}
 		}
 		return null;
@@ -1202,7 +1191,7 @@ internal sealed class RecordParser
 
 	private MemberSettings Settings(ISymbol? symbol, ISymbol? fallback, string memberName)
 	{
-		MemberSettings obj = new MemberSettings
+		MemberSettings settings = new MemberSettings
 		{
 			Name = memberName,
 			Column = Attribute(symbol, columnAttribute) ?? Attribute(fallback, columnAttribute),
@@ -1217,74 +1206,74 @@ internal sealed class RecordParser
 		};
 		// The carrier is the symbol in the override chain that actually holds the converter, so
 		// duplicates are counted where they are declared.
-		ISymbol? symbol2 = Carrier(symbol, converterAttribute) ?? Carrier(fallback, converterAttribute);
-		if (symbol2 != null && symbol2.GetAttributes().Count((AttributeData a) => Is(a.AttributeClass, converterAttribute)) > 1)
+		ISymbol? carrier = Carrier(symbol, converterAttribute) ?? Carrier(fallback, converterAttribute);
+		if (carrier != null && carrier.GetAttributes().Count((AttributeData a) => Is(a.AttributeClass, converterAttribute)) > 1)
 		{
-			Report(Diagnostics.InvalidConverter, AttributeLocation(obj.Converter, symbol2.Locations.FirstOrDefault()), type.Name + "." + memberName, ConverterName(obj.Converter!), "a member can have only one [CsvConverter]");
+			Report(Diagnostics.InvalidConverter, AttributeLocation(settings.Converter, carrier.Locations.FirstOrDefault()), type.Name + "." + memberName, ConverterName(settings.Converter!), "a member can have only one [CsvConverter]");
 		}
-		AttributeData? column = obj.Column;
+		AttributeData? column = settings.Column;
 		if (column == null)
 		{
-			return obj;
+			return settings;
 		}
 		ImmutableArray<TypedConstant> constructorArguments = column.ConstructorArguments;
-		if (constructorArguments.Length >= 1 && constructorArguments[0].Value is string text)
+		if (constructorArguments.Length >= 1 && constructorArguments[0].Value is string name)
 		{
-			obj.Name = text;
-			obj.ColumnChosen = true;
+			settings.Name = name;
+			settings.ColumnChosen = true;
 		}
 		if (constructorArguments.Length == 2)
 		{
-			obj.AlternateNames = new EquatableArray<string>(Strings(constructorArguments[1]));
+			settings.AlternateNames = new EquatableArray<string>(Strings(constructorArguments[1]));
 		}
 		foreach (KeyValuePair<string, TypedConstant> namedArgument in column.NamedArguments)
 		{
 			switch (namedArgument.Key)
 			{
 			case "Index":
-				if (namedArgument.Value.Value is int num)
+				if (namedArgument.Value.Value is int index)
 				{
-					obj.Index = num;
-					obj.ColumnChosen = true;
+					settings.Index = index;
+					settings.ColumnChosen = true;
 				}
 				break;
 			case "NameIndex":
-				if (namedArgument.Value.Value is int num3)
+				if (namedArgument.Value.Value is int nameIndex)
 				{
 					// A negative NameIndex is clamped to 0.
-					obj.NameIndex = Math.Max(num3, 0);
-					obj.ColumnChosen = true;
+					settings.NameIndex = Math.Max(nameIndex, 0);
+					settings.ColumnChosen = true;
 				}
 				break;
 			case "Optional":
 				if (namedArgument.Value.Value is bool optional)
 				{
-					obj.Optional = optional;
-					obj.ColumnChosen = true;
+					settings.Optional = optional;
+					settings.ColumnChosen = true;
 				}
 				break;
 			case "Width":
-				if (namedArgument.Value.Value is int num2)
+				if (namedArgument.Value.Value is int width)
 				{
-					obj.Width = num2;
-					obj.ColumnChosen = true;
+					settings.Width = width;
+					settings.ColumnChosen = true;
 				}
 				break;
 			case "EndIndex":
-				if (namedArgument.Value.Value is int num4)
+				if (namedArgument.Value.Value is int endIndex)
 				{
-					obj.EndIndex = num4;
-					obj.ColumnChosen = true;
+					settings.EndIndex = endIndex;
+					settings.ColumnChosen = true;
 				}
 				break;
 			case "Prefix":
 				// Prefix alone does not mark the column as chosen, since it is the one setting a
 				// nested record accepts.
-				obj.Prefix = namedArgument.Value.Value as string;
+				settings.Prefix = namedArgument.Value.Value as string;
 				break;
 			}
 		}
-		return obj;
+		return settings;
 	}
 
 	private int AddColumn(MemberSettings settings, bool optional, string member, Location location)
@@ -1311,7 +1300,7 @@ internal sealed class RecordParser
 		{
 			return EquatableArray<int>.Empty;
 		}
-		bool flag = true;
+		bool valid = true;
 		foreach (WidthInfo width in widths)
 		{
 			// A negative width and a width without an index are both collected before returning,
@@ -1319,15 +1308,15 @@ internal sealed class RecordParser
 			if (width.Width < 0)
 			{
 				Report(Diagnostics.InvalidFixedWidthLayout, width.Location, type.Name, "'" + width.Member + "' has a negative width");
-				flag = false;
+				valid = false;
 			}
 			else if (width.Index < 0)
 			{
 				Report(Diagnostics.InvalidFixedWidthLayout, width.Location, type.Name, "'" + width.Member + "' has a width but no index; add Index = n");
-				flag = false;
+				valid = false;
 			}
 		}
-		if (!flag)
+		if (!valid)
 		{
 			return EquatableArray<int>.Empty;
 		}
@@ -1337,47 +1326,47 @@ internal sealed class RecordParser
 			Report(Diagnostics.InvalidFixedWidthLayout, location, type.Name, "a type whose members have widths cannot have members whose type is a record type");
 			return EquatableArray<int>.Empty;
 		}
-		// Index values start at -1, so the array size assumes every column has an index; the
+		// Index values start at -1, so the layout size assumes every column has an index; the
 		// earlier width checks only reject width-bearing columns without one. With widths at
-		// indexes 0, 1 and 3, the array has 4 slots and column 2 is then reported as having no
+		// indexes 0, 1 and 3, the layout has 4 slots and column 2 is then reported as having no
 		// width.
-		int num = columns.Max((ColumnModel c) => c.Index);
-		int[] array = new int[num + 1];
-		string?[] members = new string?[num + 1];
-		foreach (WidthInfo width2 in widths)
+		int lastIndex = columns.Max((ColumnModel c) => c.Index);
+		int[] layout = new int[lastIndex + 1];
+		string?[] members = new string?[lastIndex + 1];
+		foreach (WidthInfo width in widths)
 		{
-			if (members[width2.Index] != null)
+			if (members[width.Index] != null)
 			{
-				Report(Diagnostics.InvalidFixedWidthLayout, width2.Location, type.Name, $"'{members[width2.Index]}' and '{width2.Member}' both give column {width2.Index} a width");
-				flag = false;
+				Report(Diagnostics.InvalidFixedWidthLayout, width.Location, type.Name, $"'{members[width.Index]}' and '{width.Member}' both give column {width.Index} a width");
+				valid = false;
 			}
 			else
 			{
-				members[width2.Index] = width2.Member;
-				array[width2.Index] = width2.Width;
+				members[width.Index] = width.Member;
+				layout[width.Index] = width.Width;
 			}
 		}
-		for (int n = 0; n <= num; n++)
+		for (int n = 0; n <= lastIndex; n++)
 		{
 			if (members[n] == null)
 			{
-				string text = n.ToString(CultureInfo.InvariantCulture);
-				Report(Diagnostics.InvalidFixedWidthLayout, location, type.Name, "column " + text + " has no width; give a member [CsvColumn(Index = " + text + ", Width = n)]");
-				flag = false;
+				string index = n.ToString(CultureInfo.InvariantCulture);
+				Report(Diagnostics.InvalidFixedWidthLayout, location, type.Name, "column " + index + " has no width; give a member [CsvColumn(Index = " + index + ", Width = n)]");
+				valid = false;
 			}
 		}
-		if (!flag)
+		if (!valid)
 		{
 			return EquatableArray<int>.Empty;
 		}
-		return new EquatableArray<int>(array);
+		return new EquatableArray<int>(layout);
 	}
 
 	private string? NestedValue(ITypeSymbol memberType, MemberSettings settings, string display, Location location, out string? nestedField)
 	{
 		nestedField = null;
-		INamedTypeSymbol? namedTypeSymbol = RecordTypeOf(memberType);
-		if (settings.Converter != null || namedTypeSymbol == null)
+		INamedTypeSymbol? record = RecordTypeOf(memberType);
+		if (settings.Converter != null || record == null)
 		{
 			return null;
 		}
@@ -1401,30 +1390,30 @@ internal sealed class RecordParser
 		}
 		// A cycle is reported and replaced with "default!", since creating nested mappers for it
 		// would never stop.
-		if (LeadsBack(namedTypeSymbol, new HashSet<INamedTypeSymbol>(SymbolEqualityComparer.Default)))
+		if (LeadsBack(record, new HashSet<INamedTypeSymbol>(SymbolEqualityComparer.Default)))
 		{
 			Report(Diagnostics.UnsupportedRecordType, location, type.Name, "it contains itself through '" + display + "', so its mapper would never finish creating nested mappers");
 			return "default!";
 		}
-		string fullName = Display(namedTypeSymbol);
+		string fullName = Display(record);
 		string prefix = settings.Prefix ?? "";
 		// Nested mappers are shared per type and prefix pair; each member that uses one is added
 		// to its owner list.
 		NestedModel? nestedModel = nested.FirstOrDefault((NestedModel n) => n.Type == fullName && n.Prefix == prefix);
-		string? text = nestedModel?.Field;
-		text ??= "record" + nested.Count.ToString(CultureInfo.InvariantCulture);
+		string? field = nestedModel?.Field;
+		field ??= "record" + nested.Count.ToString(CultureInfo.InvariantCulture);
 		if (nestedModel == null)
 		{
-			nested.Add(new NestedModel(text, fullName, prefix, EquatableArray<int>.Empty));
+			nested.Add(new NestedModel(field, fullName, prefix, EquatableArray<int>.Empty));
 			nestedOwners.Add(new List<int>());
 		}
 		nestedOwners[(nestedModel == null) ? (nested.Count - 1) : nested.IndexOf(nestedModel)].Add(owner);
-		nestedField = text;
-		if (HasColumnIndexes(namedTypeSymbol))
+		nestedField = field;
+		if (HasColumnIndexes(record))
 		{
 			writeProblems.Add("the nested record '" + display + "' has columns with an index ([CsvColumn(Index = n)]), which a record written inside another one cannot keep");
 		}
-		return text + ".Read(reader)";
+		return field + ".Read(reader)";
 	}
 
 	private bool HasColumnIndexes(INamedTypeSymbol record)
@@ -1494,9 +1483,9 @@ internal sealed class RecordParser
 		{
 			return false;
 		}
-		foreach (INamedTypeSymbol item in NestedTypesOf(record))
+		foreach (INamedTypeSymbol nestedType in NestedTypesOf(record))
 		{
-			if (LeadsBack(item, visited))
+			if (LeadsBack(nestedType, visited))
 			{
 				return true;
 			}
@@ -1517,44 +1506,42 @@ internal sealed class RecordParser
 				{
 					continue;
 				}
-				INamedTypeSymbol? namedTypeSymbol = RecordTypeOf(parameter.Type);
-				if (namedTypeSymbol != null)
+				INamedTypeSymbol? nestedType = RecordTypeOf(parameter.Type);
+				if (nestedType != null)
 				{
-					yield return namedTypeSymbol;
+					yield return nestedType;
 				}
 			}
 		}
 		foreach (INamedTypeSymbol declaring in DeclaringTypes(record, record))
 		{
-			foreach (ISymbol item in declaring.GetMembers())
+			foreach (ISymbol member in declaring.GetMembers())
 			{
 				// Constructor parameter names, compared case-insensitively, hide same-named
 				// members, just as they do when building the model.
-				if (item.IsStatic || !item.CanBeReferencedByName || names.Contains(item.Name) || Attribute(item, ignoreAttribute) != null)
+				if (member.IsStatic || !member.CanBeReferencedByName || names.Contains(member.Name) || Attribute(member, ignoreAttribute) != null)
 				{
 					continue;
 				}
-				ISymbol symbol = item;
-				ITypeSymbol? typeSymbol;
-				if (symbol is IPropertySymbol { IsIndexer: false } p && Setter(p) != null)
+				ITypeSymbol? memberType;
+				if (member is IPropertySymbol { IsIndexer: false } p && Setter(p) != null)
 				{
-					typeSymbol = p.Type;
+					memberType = p.Type;
 				}
-				else if (!(symbol is IFieldSymbol { IsReadOnly: false, IsConst: false } fieldSymbol))
+				else if (!(member is IFieldSymbol { IsReadOnly: false, IsConst: false } fieldSymbol))
 				{
-					typeSymbol = null;
+					memberType = null;
 				}
 				else
 				{
-					typeSymbol = fieldSymbol.Type;
+					memberType = fieldSymbol.Type;
 				}
-				ITypeSymbol? memberType = typeSymbol;
-				if (memberType != null && !ReadsItself(item, memberType))
+				if (memberType != null && !ReadsItself(member, memberType))
 				{
-					INamedTypeSymbol? namedTypeSymbol = RecordTypeOf(memberType);
-					if (namedTypeSymbol != null)
+					INamedTypeSymbol? nestedType = RecordTypeOf(memberType);
+					if (nestedType != null)
 					{
-						yield return namedTypeSymbol;
+						yield return nestedType;
 					}
 				}
 			}
@@ -1567,10 +1554,10 @@ internal sealed class RecordParser
 		string? culture = ((settings.Culture == null) ? null : CultureName(settings.Culture, display, location));
 		ReadContext reader = new ReadContext(column, culture);
 		string? nullExpression = null;
-		string? text;
+		string? value;
 		if (settings.Converter != null)
 		{
-			text = ConverterValue(memberType, underlying, settings.Converter, column, display, location, out var readsUnderlying, out var converterField);
+			value = ConverterValue(memberType, underlying, settings.Converter, column, display, location, out var readsUnderlying, out var converterField);
 			settings.ConverterField = converterField;
 			settings.ConverterReadsUnderlying = readsUnderlying;
 			// A converter for T on a T? member handles only non-null values; an empty field gives
@@ -1579,15 +1566,13 @@ internal sealed class RecordParser
 			{
 				nullExpression = "default(" + Display(memberType) + ")";
 			}
-			(AttributeData?, string)[] array = new (AttributeData?, string)[3]
+			foreach (var (attribute, attributeName) in new (AttributeData?, string)[3]
 			{
 				(settings.Format, "[CsvFormat]"),
 				(settings.Booleans, "[CsvBooleanValues]"),
 				(settings.Culture, "[CsvCulture]")
-			};
-			for (int i = 0; i < array.Length; i++)
+			})
 			{
-				var (attribute, attributeName) = array[i];
 				if (attribute != null)
 				{
 					Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(attribute, location), display, attributeName, "the member is read by its [CsvConverter]");
@@ -1596,7 +1581,7 @@ internal sealed class RecordParser
 		}
 		else
 		{
-			text = ReadValue(underlying ?? memberType, reader, settings, display, location);
+			value = ReadValue(underlying ?? memberType, reader, settings, display, location);
 			settings.CultureUsed = reader.CultureUsed;
 			if (underlying != null)
 			{
@@ -1612,14 +1597,14 @@ internal sealed class RecordParser
 				Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(settings.Culture, location), display, "[CsvCulture]", "'" + memberType.ToDisplayString() + "' is not parsed with a format provider");
 			}
 		}
-		if (text == null)
+		if (value == null)
 		{
 			return null;
 		}
 		AttributeData? nullVals = settings.NullValues;
 		if (nullVals != null)
 		{
-			string[] array2 = Strings(nullVals.ConstructorArguments.FirstOrDefault());
+			string[] nullTexts = Strings(nullVals.ConstructorArguments.FirstOrDefault());
 			// Reading layers from the inside out: null-value match, then IsNull, then [CsvDefault]
 			// for an empty field. The default check is outermost, so it runs first in the
 			// generated expression.
@@ -1627,31 +1612,31 @@ internal sealed class RecordParser
 			{
 				Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(nullVals, location), display, "[CsvNullValues]", "'" + memberType.ToDisplayString() + "' cannot be null; make the member nullable");
 			}
-			else if (array2.Length == 0)
+			else if (nullTexts.Length == 0)
 			{
 				Report(Diagnostics.InvalidAttributeArgument, AttributeLocation(nullVals, location), display, "[CsvNullValues]", "it lists no values");
 			}
 			else
 			{
-				text = NullMatcher(array2) + "(reader.GetSpan(" + column + ")) ? " + Default(memberType) + " : " + Parenthesize(text);
+				value = NullMatcher(nullTexts) + "(reader.GetSpan(" + column + ")) ? " + Default(memberType) + " : " + Parenthesize(value);
 				// The first null value is what the writer emits for null.
-				settings.NullValue = array2[0];
+				settings.NullValue = nullTexts[0];
 			}
 		}
 		if (nullExpression != null)
 		{
-			text = "reader.IsNull(" + column + ") ? " + nullExpression + " : " + Parenthesize(text);
+			value = "reader.IsNull(" + column + ") ? " + nullExpression + " : " + Parenthesize(value);
 		}
 		AttributeData? defaultValue = settings.Default;
 		if (defaultValue != null)
 		{
-			string? text2 = DefaultLiteral(defaultValue, memberType, display, location, "[CsvDefault]");
-			if (text2 != null)
+			string? literal = DefaultLiteral(defaultValue, memberType, display, location, "[CsvDefault]");
+			if (literal != null)
 			{
-				text = "reader.IsEmpty(" + column + ") ? " + text2 + " : " + Parenthesize(text);
+				value = "reader.IsEmpty(" + column + ") ? " + literal + " : " + Parenthesize(value);
 			}
 		}
-		return text;
+		return value;
 	}
 
 	private string? ReadValue(ITypeSymbol fieldType, ReadContext context, MemberSettings settings, string display, Location location)
@@ -1665,7 +1650,7 @@ internal sealed class RecordParser
 			string[] falseValues = ((constructorArguments.Length == 2) ? Trimmed(Strings(constructorArguments[1])) : Array.Empty<string>());
 			// Boolean values are trimmed of spaces and tabs and de-duplicated before the overlap
 			// check, which ignores case.
-			string? text = trueValues.FirstOrDefault((string t) => falseValues.Contains(t, StringComparer.OrdinalIgnoreCase));
+			string? overlap = trueValues.FirstOrDefault((string t) => falseValues.Contains(t, StringComparer.OrdinalIgnoreCase));
 			if (fieldType.SpecialType != SpecialType.System_Boolean)
 			{
 				Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(booleans, location), display, "[CsvBooleanValues]", "'" + fieldType.ToDisplayString() + "' is not bool");
@@ -1674,9 +1659,9 @@ internal sealed class RecordParser
 			{
 				Report(Diagnostics.InvalidAttributeArgument, AttributeLocation(booleans, location), display, "[CsvBooleanValues]", "it needs at least one true and one false value");
 			}
-			else if (text != null)
+			else if (overlap != null)
 			{
-				Report(Diagnostics.InvalidAttributeArgument, AttributeLocation(booleans, location), display, "[CsvBooleanValues]", "'" + text + "' is both a true and a false value");
+				Report(Diagnostics.InvalidAttributeArgument, AttributeLocation(booleans, location), display, "[CsvBooleanValues]", "'" + overlap + "' is both a true and a false value");
 			}
 			else
 			{
@@ -1688,28 +1673,28 @@ internal sealed class RecordParser
 		AttributeData? format = settings.Format;
 		if (format != null)
 		{
-			ImmutableArray<TypedConstant> constructorArguments2 = format.ConstructorArguments;
-			string? text2 = constructorArguments2.FirstOrDefault().Value as string;
-			if (text2 == null)
+			ImmutableArray<TypedConstant> formatArguments = format.ConstructorArguments;
+			string? mainFormat = formatArguments.FirstOrDefault().Value as string;
+			if (mainFormat == null)
 			{
 				Report(Diagnostics.InvalidAttributeArgument, AttributeLocation(format, location), display, "[CsvFormat]", "the format is null");
 			}
 			else
 			{
-				string[] array = ((constructorArguments2.Length > 1) ? Strings(constructorArguments2[1]) : Array.Empty<string>());
-				string[] formats = new string[1 + array.Length];
-				formats[0] = text2;
-				array.CopyTo(formats, 1);
+				string[] moreFormats = ((formatArguments.Length > 1) ? Strings(formatArguments[1]) : Array.Empty<string>());
+				string[] formats = new string[1 + moreFormats.Length];
+				formats[0] = mainFormat;
+				moreFormats.CopyTo(formats, 1);
 				// The first format is the main one; further formats turn it into a string[]
 				// overload.
-				string? text4 = FormatValue(fieldType, formats, context);
-				if (text4 != null)
+				string? value = FormatValue(fieldType, formats, context);
+				if (value != null)
 				{
-					settings.FormatUsed = text2;
-					return text4;
+					settings.FormatUsed = mainFormat;
+					return value;
 				}
-				string text5 = ((formats.Length == 1) ? "string, string, IFormatProvider" : "string, string[], IFormatProvider");
-				Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(format, location), display, "[CsvFormat]", "'" + fieldType.ToDisplayString() + "' has no static ParseExact(" + text5 + ") method");
+				string signature = ((formats.Length == 1) ? "string, string, IFormatProvider" : "string, string[], IFormatProvider");
+				Report(Diagnostics.AttributeDoesNotApply, AttributeLocation(format, location), display, "[CsvFormat]", "'" + fieldType.ToDisplayString() + "' has no static ParseExact(" + signature + ") method");
 			}
 		}
 		if (fieldType.SpecialType == SpecialType.System_String)
@@ -1720,11 +1705,11 @@ internal sealed class RecordParser
 			}
 			return "reader.GetStringOrNull(" + column + ")";
 		}
-		string text6 = fieldType.ToDisplayString();
-		if (fieldType.SpecialType is SpecialType.System_Byte or SpecialType.System_SByte or SpecialType.System_Int16 or SpecialType.System_UInt16 or SpecialType.System_Int32 or SpecialType.System_UInt32 or SpecialType.System_Int64 or SpecialType.System_UInt64 or SpecialType.System_Single or SpecialType.System_Double or SpecialType.System_Decimal or SpecialType.System_Char or SpecialType.System_DateTime or SpecialType.System_Boolean || (text6 == "System.DateTimeOffset" || text6 == "System.Guid" || text6 == "System.TimeSpan" || text6 == "System.Numerics.BigInteger"))
+		string typeName = fieldType.ToDisplayString();
+		if (fieldType.SpecialType is SpecialType.System_Byte or SpecialType.System_SByte or SpecialType.System_Int16 or SpecialType.System_UInt16 or SpecialType.System_Int32 or SpecialType.System_UInt32 or SpecialType.System_Int64 or SpecialType.System_UInt64 or SpecialType.System_Single or SpecialType.System_Double or SpecialType.System_Decimal or SpecialType.System_Char or SpecialType.System_DateTime or SpecialType.System_Boolean || (typeName == "System.DateTimeOffset" || typeName == "System.Guid" || typeName == "System.TimeSpan" || typeName == "System.Numerics.BigInteger"))
 		{
 			// bool and Guid parse without a culture even when one is set.
-			if (context.CultureName == null || fieldType.SpecialType == SpecialType.System_Boolean || text6 == "System.Guid")
+			if (context.CultureName == null || fieldType.SpecialType == SpecialType.System_Boolean || typeName == "System.Guid")
 			{
 				return "reader.Parse<" + Display(fieldType) + ">(" + column + ")";
 			}
@@ -1747,12 +1732,12 @@ internal sealed class RecordParser
 			}
 			return "reader.Parse<" + Display(fieldType) + ">(" + column + ", " + Provider(context) + ")";
 		}
-		List<IMethodSymbol> source = StaticMethods(fieldType, "Parse").Where((IMethodSymbol m) => m.Parameters[0].Type.SpecialType == SpecialType.System_String).ToList();
-		if (source.Any((IMethodSymbol m) => m.Parameters.Length == 2 && Is(m.Parameters[1].Type, formatProvider)))
+		List<IMethodSymbol> parses = StaticMethods(fieldType, "Parse").Where((IMethodSymbol m) => m.Parameters[0].Type.SpecialType == SpecialType.System_String).ToList();
+		if (parses.Any((IMethodSymbol m) => m.Parameters.Length == 2 && Is(m.Parameters[1].Type, formatProvider)))
 		{
 			return Display(fieldType) + ".Parse(reader.GetString(" + column + "), " + Provider(context) + ")";
 		}
-		if (source.Any((IMethodSymbol m) => m.Parameters.Length == 1))
+		if (parses.Any((IMethodSymbol m) => m.Parameters.Length == 1))
 		{
 			return Display(fieldType) + ".Parse(reader.GetString(" + column + "))";
 		}
@@ -1763,33 +1748,33 @@ internal sealed class RecordParser
 	{
 		string column = context.Column;
 		bool several = formats.Length > 1;
-		string text = fieldType.ToDisplayString();
+		string typeName = fieldType.ToDisplayString();
 		// These types always use the reader's own ParseExact, so their own ParseExact methods are
 		// not searched.
-		bool flag = fieldType.SpecialType == SpecialType.System_DateTime || text == "System.DateTimeOffset" || text == "System.TimeSpan" || (readerParsesSpans && (text == "System.DateOnly" || text == "System.TimeOnly"));
-		List<IMethodSymbol> source = (flag ? new List<IMethodSymbol>() : StaticMethods(fieldType, "ParseExact").Where((IMethodSymbol m) => m.Parameters.Length >= 2 && m.Parameters[0].Type.SpecialType == SpecialType.System_String && (!several ? (m.Parameters[1].Type.SpecialType == SpecialType.System_String) : (m.Parameters[1].Type is IArrayTypeSymbol { ElementType: not null } arrayTypeSymbol && arrayTypeSymbol.ElementType.SpecialType == SpecialType.System_String))).ToList());
+		bool readerParsesExact = fieldType.SpecialType == SpecialType.System_DateTime || typeName == "System.DateTimeOffset" || typeName == "System.TimeSpan" || (readerParsesSpans && (typeName == "System.DateOnly" || typeName == "System.TimeOnly"));
+		List<IMethodSymbol> parseExacts = (readerParsesExact ? new List<IMethodSymbol>() : StaticMethods(fieldType, "ParseExact").Where((IMethodSymbol m) => m.Parameters.Length >= 2 && m.Parameters[0].Type.SpecialType == SpecialType.System_String && (!several ? (m.Parameters[1].Type.SpecialType == SpecialType.System_String) : (m.Parameters[1].Type is IArrayTypeSymbol { ElementType: not null } arrayTypeSymbol && arrayTypeSymbol.ElementType.SpecialType == SpecialType.System_String))).ToList());
 		// Extra parameters after the format provider must be optional, so the call stays at three
 		// arguments.
-		bool flag2 = source.Any((IMethodSymbol m) => m.Parameters.Length >= 3 && Is(m.Parameters[2].Type, formatProvider) && m.Parameters.Skip(3).All((IParameterSymbol p) => p.IsOptional));
-		bool flag3 = source.Any((IMethodSymbol m) => m.Parameters.Skip(2).All((IParameterSymbol p) => p.IsOptional));
-		if (!flag && !flag2 && !flag3)
+		bool withProvider = parseExacts.Any((IMethodSymbol m) => m.Parameters.Length >= 3 && Is(m.Parameters[2].Type, formatProvider) && m.Parameters.Skip(3).All((IParameterSymbol p) => p.IsOptional));
+		bool withoutProvider = parseExacts.Any((IMethodSymbol m) => m.Parameters.Skip(2).All((IParameterSymbol p) => p.IsOptional));
+		if (!readerParsesExact && !withProvider && !withoutProvider)
 		{
 			return null;
 		}
-		string text2 = (several ? FormatArray(formats) : SymbolDisplay.FormatLiteral(formats[0], quote: true));
-		if (flag)
+		string format = (several ? FormatArray(formats) : SymbolDisplay.FormatLiteral(formats[0], quote: true));
+		if (readerParsesExact)
 		{
 			if (context.CultureName != null)
 			{
-				return "reader.ParseExact<" + Display(fieldType) + ">(" + column + ", " + text2 + ", " + Provider(context) + ")";
+				return "reader.ParseExact<" + Display(fieldType) + ">(" + column + ", " + format + ", " + Provider(context) + ")";
 			}
-			return "reader.ParseExact<" + Display(fieldType) + ">(" + column + ", " + text2 + ")";
+			return "reader.ParseExact<" + Display(fieldType) + ">(" + column + ", " + format + ")";
 		}
-		if (!flag2)
+		if (!withProvider)
 		{
-			return Display(fieldType) + ".ParseExact(reader.GetString(" + column + "), " + text2 + ")";
+			return Display(fieldType) + ".ParseExact(reader.GetString(" + column + "), " + format + ")";
 		}
-		return Display(fieldType) + ".ParseExact(reader.GetString(" + column + "), " + text2 + ", " + Provider(context) + ")";
+		return Display(fieldType) + ".ParseExact(reader.GetString(" + column + "), " + format + ", " + Provider(context) + ")";
 	}
 
 	private string FormatArray(string[] formats)
@@ -1800,9 +1785,9 @@ internal sealed class RecordParser
 		{
 			return formatArrayModel.Field;
 		}
-		string text = "formats" + formatArrays.Count.ToString(CultureInfo.InvariantCulture);
-		formatArrays.Add(new FormatArrayModel(text, formatsKey));
-		return text;
+		string field = "formats" + formatArrays.Count.ToString(CultureInfo.InvariantCulture);
+		formatArrays.Add(new FormatArrayModel(field, formatsKey));
+		return field;
 	}
 
 	private IEnumerable<IMethodSymbol> StaticMethods(ITypeSymbol fieldType, string name)
@@ -1827,9 +1812,9 @@ internal sealed class RecordParser
 		{
 			return cultureModel.Field;
 		}
-		string text = "culture" + cultures.Count.ToString(CultureInfo.InvariantCulture);
-		cultures.Add(new CultureModel(text, context.CultureName));
-		return text;
+		string field = "culture" + cultures.Count.ToString(CultureInfo.InvariantCulture);
+		cultures.Add(new CultureModel(field, context.CultureName));
+		return field;
 	}
 
 	private string? CultureName(AttributeData attribute, string display, Location location)
@@ -1847,51 +1832,51 @@ internal sealed class RecordParser
 		readsUnderlying = false;
 		converterField = null;
 		TypedConstant typedConstant = attribute.ConstructorArguments.FirstOrDefault();
-		INamedTypeSymbol? namedTypeSymbol = typedConstant.Value as INamedTypeSymbol;
-		if (namedTypeSymbol == null || namedTypeSymbol.TypeKind == TypeKind.Error)
+		INamedTypeSymbol? converterType = typedConstant.Value as INamedTypeSymbol;
+		if (converterType == null || converterType.TypeKind == TypeKind.Error)
 		{
 			return "default!";
 		}
-		string? text = null;
+		string? problem = null;
 		// The abstract check also covers static classes, which are abstract in metadata.
-		if ((namedTypeSymbol.TypeKind != TypeKind.Class && namedTypeSymbol.TypeKind != TypeKind.Struct) || namedTypeSymbol.IsAbstract)
+		if ((converterType.TypeKind != TypeKind.Class && converterType.TypeKind != TypeKind.Struct) || converterType.IsAbstract)
 		{
-			text = "it must be a class or struct that is not abstract or static";
+			problem = "it must be a class or struct that is not abstract or static";
 		}
-		else if (namedTypeSymbol.IsUnboundGenericType || namedTypeSymbol.TypeArguments.Any((ITypeSymbol a) => a is ITypeParameterSymbol))
+		else if (converterType.IsUnboundGenericType || converterType.TypeArguments.Any((ITypeSymbol a) => a is ITypeParameterSymbol))
 		{
-			text = "it is an open generic type";
+			problem = "it is an open generic type";
 		}
-		else if (!compilation.IsSymbolAccessibleWithin(namedTypeSymbol, host) || !namedTypeSymbol.InstanceConstructors.Any((IMethodSymbol c) => c.Parameters.Length == 0 && compilation.IsSymbolAccessibleWithin(c, host)))
+		else if (!compilation.IsSymbolAccessibleWithin(converterType, host) || !converterType.InstanceConstructors.Any((IMethodSymbol c) => c.Parameters.Length == 0 && compilation.IsSymbolAccessibleWithin(c, host)))
 		{
-			text = "it needs a public or internal parameterless constructor";
+			problem = "it needs a public or internal parameterless constructor";
 		}
-		else if (!Implements(namedTypeSymbol, memberType))
+		else if (!Implements(converterType, memberType))
 		{
-			if (underlying != null && Implements(namedTypeSymbol, underlying))
+			if (underlying != null && Implements(converterType, underlying))
 			{
 				readsUnderlying = true;
 			}
 			else
 			{
-				text = "it does not implement ICsvConverter<" + memberType.ToDisplayString() + ">";
+				problem = "it does not implement ICsvConverter<" + memberType.ToDisplayString() + ">";
 			}
 		}
-		if (text != null)
+		if (problem != null)
 		{
-			Report(Diagnostics.InvalidConverter, AttributeLocation(attribute, location), display, namedTypeSymbol.ToDisplayString(), text);
+			Report(Diagnostics.InvalidConverter, AttributeLocation(attribute, location), display, converterType.ToDisplayString(), problem);
 			return "default!";
 		}
-		string fullName = Display(namedTypeSymbol);
+		string fullName = Display(converterType);
 		ConverterModel? converterModel = converters.FirstOrDefault((ConverterModel c) => c.Type == fullName);
-		string? text2 = converterModel?.Field;
-		text2 ??= "converter" + converters.Count.ToString(CultureInfo.InvariantCulture);
+		string? field = converterModel?.Field;
+		field ??= "converter" + converters.Count.ToString(CultureInfo.InvariantCulture);
 		if (converterModel == null)
 		{
-			converters.Add(new ConverterModel(text2, fullName));
+			converters.Add(new ConverterModel(field, fullName));
 		}
-		converterField = text2;
-		return text2 + ".Read(reader, " + column + ")";
+		converterField = field;
+		return field + ".Read(reader, " + column + ")";
 	}
 
 	private bool Implements(INamedTypeSymbol converter, ITypeSymbol valueType)
@@ -1911,36 +1896,36 @@ internal sealed class RecordParser
 	private string? DefaultLiteral(AttributeData attribute, ITypeSymbol memberType, string display, Location location, string name)
 	{
 		TypedConstant typedConstant = attribute.ConstructorArguments.FirstOrDefault();
-		Location location2 = AttributeLocation(attribute, location);
+		Location attributeLocation = AttributeLocation(attribute, location);
 		if (typedConstant.IsNull)
 		{
 			if (memberType.IsReferenceType || memberType is INamedTypeSymbol { OriginalDefinition: { SpecialType: SpecialType.System_Nullable_T } })
 			{
 				return Default(memberType);
 			}
-			Report(Diagnostics.InvalidAttributeArgument, location2, display, name, "'" + memberType.ToDisplayString() + "' cannot be null");
+			Report(Diagnostics.InvalidAttributeArgument, attributeLocation, display, name, "'" + memberType.ToDisplayString() + "' cannot be null");
 			return null;
 		}
 		if (typedConstant.Kind is not TypedConstantKind.Primitive and not TypedConstantKind.Enum || typedConstant.Type == null)
 		{
-			Report(Diagnostics.InvalidAttributeArgument, location2, display, name, "the value must be a constant of the member's type, or null");
+			Report(Diagnostics.InvalidAttributeArgument, attributeLocation, display, name, "the value must be a constant of the member's type, or null");
 			return null;
 		}
-		string text = Literal(typedConstant.Value, typedConstant.Type);
+		string literal = Literal(typedConstant.Value, typedConstant.Type);
 		// Conversion is checked at the declaration's position, so an enum or numeric literal that
 		// does not fit the member type is rejected.
-		if (!semanticModel.ClassifyConversion(syntax.SpanStart, SyntaxFactory.ParseExpression(text), memberType).IsImplicit)
+		if (!semanticModel.ClassifyConversion(syntax.SpanStart, SyntaxFactory.ParseExpression(literal), memberType).IsImplicit)
 		{
-			Report(Diagnostics.InvalidAttributeArgument, location2, display, name, text + " does not convert implicitly to '" + memberType.ToDisplayString() + "'");
+			Report(Diagnostics.InvalidAttributeArgument, attributeLocation, display, name, literal + " does not convert implicitly to '" + memberType.ToDisplayString() + "'");
 			return null;
 		}
 		// A constant of a different but convertible type is cast explicitly; for example 1 for a
 		// long member becomes (global::System.Int64)(1).
 		if (!SymbolEqualityComparer.Default.Equals(typedConstant.Type, memberType))
 		{
-			return "(" + Display(memberType) + ")(" + text + ")";
+			return "(" + Display(memberType) + ")(" + literal + ")";
 		}
-		return text;
+		return literal;
 	}
 
 	private string NullMatcher(string[] values)
@@ -1951,9 +1936,9 @@ internal sealed class RecordParser
 		{
 			return nullMatcherModel.Method;
 		}
-		string text = "IsNull" + nullMatchers.Count.ToString(CultureInfo.InvariantCulture);
-		nullMatchers.Add(new NullMatcherModel(text, key));
-		return text;
+		string method = "IsNull" + nullMatchers.Count.ToString(CultureInfo.InvariantCulture);
+		nullMatchers.Add(new NullMatcherModel(method, key));
+		return method;
 	}
 
 	private string BooleanMethod(string[] trueValues, string[] falseValues)
@@ -1965,9 +1950,9 @@ internal sealed class RecordParser
 		{
 			return booleanModel.Method;
 		}
-		string text = "ParseBoolean" + booleans.Count.ToString(CultureInfo.InvariantCulture);
-		booleans.Add(new BooleanModel(text, trueKey, falseKey));
-		return text;
+		string method = "ParseBoolean" + booleans.Count.ToString(CultureInfo.InvariantCulture);
+		booleans.Add(new BooleanModel(method, trueKey, falseKey));
+		return method;
 	}
 
 	private static string Field(int column)
@@ -1983,52 +1968,50 @@ internal sealed class RecordParser
 		{
 			return enumModel.Method;
 		}
-		List<EnumNameModel> list = new List<EnumNameModel>();
-		foreach (IFieldSymbol item in from f in enumType.GetMembers().OfType<IFieldSymbol>()
+		List<EnumNameModel> names = new List<EnumNameModel>();
+		foreach (IFieldSymbol member in from f in enumType.GetMembers().OfType<IFieldSymbol>()
 			where f.HasConstantValue
 			select f)
 		{
 			// Each enum member's own name maps to itself first, so an alias cannot take over a
 			// real member name that comes earlier; an earlier alias that takes a later name is reported.
-			EnumNameModel? taken = list.FirstOrDefault((EnumNameModel n) => n.Text == item.Name);
+			EnumNameModel? taken = names.FirstOrDefault((EnumNameModel n) => n.Text == member.Name);
 			if (taken == null)
 			{
-				list.Add(new EnumNameModel(item.Name, item.Name));
+				names.Add(new EnumNameModel(member.Name, member.Name));
 			}
 			else
 			{
-				Report(Diagnostics.InvalidAttributeArgument, item.Locations.FirstOrDefault(), enumType.ToDisplayString() + "." + taken.Member, "[CsvEnumName]", "'" + item.Name + "' names the member " + item.Name);
+				Report(Diagnostics.InvalidAttributeArgument, member.Locations.FirstOrDefault(), enumType.ToDisplayString() + "." + taken.Member, "[CsvEnumName]", "'" + member.Name + "' names the member " + member.Name);
 			}
-			AttributeData? attributeData = Attribute(item, enumNameAttribute);
-			if (attributeData != null)
+			AttributeData? enumName = Attribute(member, enumNameAttribute);
+			if (enumName != null)
 			{
-				Location location = AttributeLocation(attributeData, item.Locations.FirstOrDefault());
-				string[] array = Strings(attributeData.ConstructorArguments.FirstOrDefault());
-				if (array.Length == 0)
+				Location location = AttributeLocation(enumName, member.Locations.FirstOrDefault());
+				string[] aliases = Strings(enumName.ConstructorArguments.FirstOrDefault());
+				if (aliases.Length == 0)
 				{
-					Report(Diagnostics.InvalidAttributeArgument, location, enumType.ToDisplayString() + "." + item.Name, "[CsvEnumName]", "it lists no names");
+					Report(Diagnostics.InvalidAttributeArgument, location, enumType.ToDisplayString() + "." + member.Name, "[CsvEnumName]", "it lists no names");
 				}
-				string[] array2 = array;
-				for (int j = 0; j < array2.Length; j++)
+				foreach (string alias in aliases)
 				{
-					string alias = array2[j];
 					// Alias lookup here is case-sensitive; the same alias on the same member is
 					// silently ignored.
-					EnumNameModel? enumNameModel = list.FirstOrDefault((EnumNameModel n) => n.Text == alias);
-					if (enumNameModel == null)
+					EnumNameModel? existing = names.FirstOrDefault((EnumNameModel n) => n.Text == alias);
+					if (existing == null)
 					{
-						list.Add(new EnumNameModel(alias, item.Name));
+						names.Add(new EnumNameModel(alias, member.Name));
 					}
-					else if (enumNameModel.Member != item.Name)
+					else if (existing.Member != member.Name)
 					{
-						Report(Diagnostics.InvalidAttributeArgument, location, enumType.ToDisplayString() + "." + item.Name, "[CsvEnumName]", "'" + alias + "' already names " + enumNameModel.Member);
+						Report(Diagnostics.InvalidAttributeArgument, location, enumType.ToDisplayString() + "." + member.Name, "[CsvEnumName]", "'" + alias + "' already names " + existing.Member);
 					}
 				}
 			}
 		}
-		string text = "ParseEnum" + enums.Count.ToString(CultureInfo.InvariantCulture);
-		enums.Add(new EnumModel(text, fullName, enumType.ToDisplayString(), list.ToEquatableArray()));
-		return text;
+		string method = "ParseEnum" + enums.Count.ToString(CultureInfo.InvariantCulture);
+		enums.Add(new EnumModel(method, fullName, enumType.ToDisplayString(), names.ToEquatableArray()));
+		return method;
 	}
 
 	private string? WriteAccess(ISymbol? member, string display, string name)
@@ -2059,22 +2042,22 @@ internal sealed class RecordParser
 
 	private static int Depth(INamedTypeSymbol? declaringType)
 	{
-		int num = 0;
+		int depth = 0;
 		// Depth counts the base types above the declaring type, so members of a more base type get
 		// a smaller depth and are written earlier.
-		for (INamedTypeSymbol? namedTypeSymbol = declaringType?.BaseType; namedTypeSymbol != null; namedTypeSymbol = namedTypeSymbol.BaseType)
+		for (INamedTypeSymbol? baseType = declaringType?.BaseType; baseType != null; baseType = baseType.BaseType)
 		{
-			num++;
+			depth++;
 		}
-		return num;
+		return depth;
 	}
 
 	private void AddWrite(int group, int depth, string? access, ITypeSymbol memberType, MemberSettings settings, string display)
 	{
 		if (access != null)
 		{
-			List<string> list = WriteLines(memberType, access, settings, "value" + writeColumns.Count.ToString(CultureInfo.InvariantCulture));
-			writeColumns.Add(new WriteColumnInfo(group, depth, settings.Index, settings.NameIndex, new WriteColumnModel(settings.Name, null, list.ToEquatableArray()), display));
+			List<string> lines = WriteLines(memberType, access, settings, "value" + writeColumns.Count.ToString(CultureInfo.InvariantCulture));
+			writeColumns.Add(new WriteColumnInfo(group, depth, settings.Index, settings.NameIndex, new WriteColumnModel(settings.Name, null, lines.ToEquatableArray()), display));
 		}
 	}
 
@@ -2087,19 +2070,19 @@ internal sealed class RecordParser
 		string variable = "value" + writeColumns.Count.ToString(CultureInfo.InvariantCulture);
 		// Reference types and Nullable<T> write the nested record's empty columns when the value
 		// is null.
-		List<string> list = ((!memberType.IsValueType || IsNullable(memberType)) ? new List<string>(2)
+		List<string> lines = ((!memberType.IsValueType || IsNullable(memberType)) ? new List<string>(2)
 		{
 			"if (" + access + " is { } " + variable + ") " + field + ".Write(writer, " + variable + ");",
 			"else " + field + ".WriteEmpty(writer);"
 		} : new List<string>(1) { field + ".Write(writer, " + access + ");" });
-		writeColumns.Add(new WriteColumnInfo(group, depth, -1, 0, new WriteColumnModel(null, field, list.ToEquatableArray()), access));
+		writeColumns.Add(new WriteColumnInfo(group, depth, -1, 0, new WriteColumnModel(null, field, lines.ToEquatableArray()), access));
 	}
 
 	private List<string> WriteLines(ITypeSymbol memberType, string access, MemberSettings settings, string variable)
 	{
-		ITypeSymbol? typeSymbol = (IsNullable(memberType) ? ((INamedTypeSymbol)memberType).TypeArguments[0] : null);
-		ITypeSymbol typeSymbol2 = typeSymbol ?? memberType;
-		string text = ((settings.NullValue != null) ? Quote(settings.NullValue) : "default(string)");
+		ITypeSymbol? underlying = (IsNullable(memberType) ? ((INamedTypeSymbol)memberType).TypeArguments[0] : null);
+		ITypeSymbol valueType = underlying ?? memberType;
+		string nullText = ((settings.NullValue != null) ? Quote(settings.NullValue) : "default(string)");
 		string? converterField = settings.ConverterField;
 		if (converterField != null)
 		{
@@ -2110,26 +2093,26 @@ internal sealed class RecordParser
 				return new List<string>(2)
 				{
 					"if (" + access + " is { } " + variable + ") " + converterField + ".Write(writer, " + variable + ");",
-					"else writer.WriteField(" + text + ");"
+					"else writer.WriteField(" + nullText + ");"
 				};
 			}
 			return new List<string>(1) { converterField + ".Write(writer, " + access + ");" };
 		}
 		// Non-nullable value types cannot be null, so they are written directly.
-		if (typeSymbol == null && !memberType.IsReferenceType)
+		if (underlying == null && !memberType.IsReferenceType)
 		{
-			return new List<string>(1) { WriteValue(typeSymbol2, access, settings) };
+			return new List<string>(1) { WriteValue(valueType, access, settings) };
 		}
-		if (typeSymbol2.SpecialType == SpecialType.System_String)
+		if (valueType.SpecialType == SpecialType.System_String)
 		{
 			// Strings pass straight through; with [CsvNullValues], null is written as the first
 			// null value.
-			return new List<string>(1) { (settings.NullValue != null) ? ("writer.WriteField(" + access + " ?? " + text + ");") : ("writer.WriteField(" + access + ");") };
+			return new List<string>(1) { (settings.NullValue != null) ? ("writer.WriteField(" + access + " ?? " + nullText + ");") : ("writer.WriteField(" + access + ");") };
 		}
 		return new List<string>(2)
 		{
-			"if (" + access + " is { } " + variable + ") " + WriteValue(typeSymbol2, variable, settings),
-			"else writer.WriteField(" + text + ");"
+			"if (" + access + " is { } " + variable + ") " + WriteValue(valueType, variable, settings),
+			"else writer.WriteField(" + nullText + ");"
 		};
 	}
 
@@ -2151,48 +2134,47 @@ internal sealed class RecordParser
 		{
 			return "writer.WriteField(" + value + ".OriginalString);";
 		}
-		string text = valueType.ToDisplayString();
+		string typeName = valueType.ToDisplayString();
 		// The write culture is used only when reading actually used it, so a culture that was
 		// flagged as not applying has no effect.
 		string? cultureName = settings.CultureUsed ? settings.Culture?.ConstructorArguments.FirstOrDefault().Value as string : null;
-		string? text4 = ((cultureName == null) ? null : WriteCulture(cultureName));
-		string? text5 = settings.FormatUsed;
-		if (text5 == null && (text == "System.DateOnly" || text == "System.TimeOnly"))
+		string? culture = ((cultureName == null) ? null : WriteCulture(cultureName));
+		string? format = settings.FormatUsed;
+		if (format == null && (typeName == "System.DateOnly" || typeName == "System.TimeOnly"))
 		{
 			// DateOnly and TimeOnly are written in round-trip "O" format when no format was given.
-			text5 = "O";
+			format = "O";
 		}
-		string? text6 = text5;
-		if (valueType.SpecialType == SpecialType.System_DateTime || text == "System.DateTimeOffset")
+		if (valueType.SpecialType == SpecialType.System_DateTime || typeName == "System.DateTimeOffset")
 		{
-			if (text6 == null)
+			if (format == null)
 			{
 				return "writer.WriteField(" + value + ");";
 			}
-			if (text4 != null)
+			if (culture != null)
 			{
-				return "writer.WriteField(" + value + ", " + Span(text6) + ", " + text4 + ");";
+				return "writer.WriteField(" + value + ", " + Span(format) + ", " + culture + ");";
 			}
-			return "writer.WriteField(" + value + ", " + Span(text6) + ");";
+			return "writer.WriteField(" + value + ", " + Span(format) + ");";
 		}
 		if (writerFormattable != null && (Is(valueType, writerFormattable) || valueType.AllInterfaces.Any(IsWriterFormattable)))
 		{
-			if (text6 == null && text4 == null)
+			if (format == null && culture == null)
 			{
 				return "writer.WriteField(" + value + ");";
 			}
-			string text7 = ((text6 == null) ? "default(global::System.ReadOnlySpan<char>)" : Span(text6));
-			if (text4 != null)
+			string formatSpan = ((format == null) ? "default(global::System.ReadOnlySpan<char>)" : Span(format));
+			if (culture != null)
 			{
-				return "writer.WriteField(" + value + ", " + text7 + ", " + text4 + ");";
+				return "writer.WriteField(" + value + ", " + formatSpan + ", " + culture + ");";
 			}
-			return "writer.WriteField(" + value + ", " + text7 + ");";
+			return "writer.WriteField(" + value + ", " + formatSpan + ");";
 		}
 		if (formattable != null && valueType.AllInterfaces.Any(IsFormattable))
 		{
-			string text8 = ((text6 == null) ? "null" : Quote(text6));
+			string formatText = ((format == null) ? "null" : Quote(format));
 			// The IFormattable fallback uses the writer's provider when the member has no culture.
-			return "writer.WriteField(((global::System.IFormattable)" + value + ").ToString(" + text8 + ", " + (text4 ?? "writer.Options.FormatProvider") + "));";
+			return "writer.WriteField(((global::System.IFormattable)" + value + ").ToString(" + formatText + ", " + (culture ?? "writer.Options.FormatProvider") + "));";
 		}
 		return "writer.WriteField(" + value + ".ToString());";
 	}
@@ -2204,9 +2186,9 @@ internal sealed class RecordParser
 		{
 			return cultureModel.Field;
 		}
-		string text = "culture" + writeCultures.Count.ToString(CultureInfo.InvariantCulture);
-		writeCultures.Add(new CultureModel(text, name));
-		return text;
+		string field = "culture" + writeCultures.Count.ToString(CultureInfo.InvariantCulture);
+		writeCultures.Add(new CultureModel(field, name));
+		return field;
 	}
 
 	private string EnumFormatMethod(INamedTypeSymbol enumType)
@@ -2217,24 +2199,24 @@ internal sealed class RecordParser
 		{
 			return enumFormatModel.Method;
 		}
-		List<EnumNameModel> list = new List<EnumNameModel>();
+		List<EnumNameModel> names = new List<EnumNameModel>();
 		HashSet<object> values = new HashSet<object>();
-		foreach (IFieldSymbol item in from f in enumType.GetMembers().OfType<IFieldSymbol>()
+		foreach (IFieldSymbol member in from f in enumType.GetMembers().OfType<IFieldSymbol>()
 			where f.HasConstantValue
 			select f)
 		{
-			object? constantValue = item.ConstantValue;
+			object? constantValue = member.ConstantValue;
 			// Enum members that share a value are written with the first name declared, using its
 			// first [CsvEnumName] alias when there is one.
 			if (constantValue != null && values.Add(constantValue))
 			{
-				string[] array = ((Attribute(item, enumNameAttribute) != null) ? Strings(Attribute(item, enumNameAttribute)!.ConstructorArguments.FirstOrDefault()) : Array.Empty<string>());
-				list.Add(new EnumNameModel((array.Length != 0) ? array[0] : item.Name, item.Name));
+				string[] aliases = ((Attribute(member, enumNameAttribute) != null) ? Strings(Attribute(member, enumNameAttribute)!.ConstructorArguments.FirstOrDefault()) : Array.Empty<string>());
+				names.Add(new EnumNameModel((aliases.Length != 0) ? aliases[0] : member.Name, member.Name));
 			}
 		}
-		string text = "FormatEnum" + enumFormats.Count.ToString(CultureInfo.InvariantCulture);
-		enumFormats.Add(new EnumFormatModel(text, fullName, list.ToEquatableArray()));
-		return text;
+		string method = "FormatEnum" + enumFormats.Count.ToString(CultureInfo.InvariantCulture);
+		enumFormats.Add(new EnumFormatModel(method, fullName, names.ToEquatableArray()));
+		return method;
 	}
 
 	private WriterModel BuildWriter()
@@ -2242,12 +2224,12 @@ internal sealed class RecordParser
 		// Write order is group first (constructor parameters are 0, settable members 1), then
 		// inheritance depth, then the order the columns were added. The stable sort keeps
 		// declaration order inside each group and depth.
-		List<WriteColumnInfo> list = writeColumns.Select((WriteColumnInfo column, int order) => (column: column, order: order)).OrderBy(((WriteColumnInfo column, int order) c) => c.column.Group).ThenBy(((WriteColumnInfo column, int order) c) => c.column.Depth)
+		List<WriteColumnInfo> sorted = writeColumns.Select((WriteColumnInfo column, int order) => (column: column, order: order)).OrderBy(((WriteColumnInfo column, int order) c) => c.column.Group).ThenBy(((WriteColumnInfo column, int order) c) => c.column.Depth)
 			.ThenBy(((WriteColumnInfo column, int order) c) => c.order)
 			.Select(((WriteColumnInfo column, int order) c) => c.column)
 			.ToList();
-		List<WriteColumnInfo?> ordered = list.ToList<WriteColumnInfo?>();
-		if (list.Any((WriteColumnInfo c) => c.Index >= 0))
+		List<WriteColumnInfo?> ordered = sorted.ToList<WriteColumnInfo?>();
+		if (sorted.Any((WriteColumnInfo c) => c.Index >= 0))
 		{
 			if (nested.Count > 0)
 			{
@@ -2258,15 +2240,15 @@ internal sealed class RecordParser
 				// Indexed columns go to their exact slot, and unindexed ones fill the remaining
 				// gaps from the left. Nested records are excluded because their column count is
 				// not known here.
-				ordered = PlaceByIndex(list);
+				ordered = PlaceByIndex(sorted);
 			}
 		}
 		OrderByNameIndex(ordered);
 		WriteColumnModel gap = new WriteColumnModel("", null, new EquatableArray<string>(new string[1] { EmptyField }));
-		List<WriteColumnModel> list2 = ordered.Select((WriteColumnInfo? c) => c?.Column ?? gap).ToList();
+		List<WriteColumnModel> models = ordered.Select((WriteColumnInfo? c) => c?.Column ?? gap).ToList();
 		// Write problems are joined with duplicates removed; any problem makes the writer
 		// unavailable.
-		return new WriterModel((writeProblems.Count == 0) ? null : string.Join("; ", writeProblems.Distinct()), list2.ToEquatableArray(), enumFormats.ToEquatableArray(), writeCultures.ToEquatableArray());
+		return new WriterModel((writeProblems.Count == 0) ? null : string.Join("; ", writeProblems.Distinct()), models.ToEquatableArray(), enumFormats.ToEquatableArray(), writeCultures.ToEquatableArray());
 	}
 
 	private void OrderByNameIndex(List<WriteColumnInfo?> ordered)
@@ -2274,25 +2256,25 @@ internal sealed class RecordParser
 		foreach (string? name in ordered.Where((WriteColumnInfo? c) => c != null && c.Index < 0 && c.NameIndex > 0).Select((WriteColumnInfo? c) => c!.Column.Name).Distinct()
 			.ToList())
 		{
-			List<int> list = new List<int>();
+			List<int> positions = new List<int>();
 			for (int j = 0; j < ordered.Count; j++)
 			{
-				WriteColumnInfo? writeColumnInfo = ordered[j];
-				if (writeColumnInfo != null && writeColumnInfo.Index < 0 && writeColumnInfo.Column.Name == name)
+				WriteColumnInfo? column = ordered[j];
+				if (column != null && column.Index < 0 && column.Column.Name == name)
 				{
-					list.Add(j);
+					positions.Add(j);
 				}
 			}
-			List<WriteColumnInfo> list2 = list.Select((int p) => ordered[p]!).ToList();
-			List<WriteColumnInfo> list3 = new List<WriteColumnInfo>();
+			List<WriteColumnInfo> sameName = positions.Select((int p) => ordered[p]!).ToList();
+			List<WriteColumnInfo> slots = new List<WriteColumnInfo>();
 			// Slots run from 0 through the largest NameIndex, so each duplicate header name is
 			// written as many times as its highest occurrence needs.
-			for (int i = 0; i <= list2.Max((WriteColumnInfo c) => c.NameIndex); i++)
+			for (int i = 0; i <= sameName.Max((WriteColumnInfo c) => c.NameIndex); i++)
 			{
-				List<WriteColumnInfo> list4 = list2.Where((WriteColumnInfo c) => c.NameIndex == i).ToList();
-				if (list4.Count == 0)
+				List<WriteColumnInfo> atIndex = sameName.Where((WriteColumnInfo c) => c.NameIndex == i).ToList();
+				if (atIndex.Count == 0)
 				{
-					list3.Add(list2[0] with
+					slots.Add(sameName[0] with
 					{
 						NameIndex = i,
 						Column = new WriteColumnModel(name, null, new EquatableArray<string>(new string[1] { EmptyField }))
@@ -2300,70 +2282,70 @@ internal sealed class RecordParser
 				}
 				else
 				{
-					list3.AddRange(list4);
+					slots.AddRange(atIndex);
 				}
 			}
-			int num = list3.Count - list.Count;
+			int gaps = slots.Count - positions.Count;
 			// Inserting gaps shifts every later position, so this step is refused when any column
 			// has a fixed index.
-			if (num > 0 && ordered.Any((WriteColumnInfo? c) => c != null && c.Index >= 0))
+			if (gaps > 0 && ordered.Any((WriteColumnInfo? c) => c != null && c.Index >= 0))
 			{
-				writeProblems.Add("'" + list2[0].Member + "' reads a column '" + name + "' after others that no member reads, and the empty columns written for them would move the columns with an index");
+				writeProblems.Add("'" + sameName[0].Member + "' reads a column '" + name + "' after others that no member reads, and the empty columns written for them would move the columns with an index");
 				continue;
 			}
-			for (int j = 0; j < list.Count; j++)
+			for (int j = 0; j < positions.Count; j++)
 			{
-				ordered[list[j]] = list3[num + j];
+				ordered[positions[j]] = slots[gaps + j];
 			}
 			// The missing NameIndex positions become empty columns inserted before the first
 			// same-named column. For example, NameIndex values 1 and 2 with nothing at 0 give
-			// list3 = [gap, a, b], num = 1; the two originals are replaced by a and b, and one gap
+			// slots = [gap, a, b], gaps = 1; the two originals are replaced by a and b, and one gap
 			// is inserted ahead of them.
-			ordered.InsertRange(list[0], list3.Take(num));
+			ordered.InsertRange(positions[0], slots.Take(gaps));
 		}
 	}
 
 	private List<WriteColumnInfo?> PlaceByIndex(List<WriteColumnInfo> ordered)
 	{
-		List<WriteColumnInfo?> list = new List<WriteColumnInfo?>();
-		foreach (WriteColumnInfo item in ordered.Where((WriteColumnInfo c) => c.Index >= 0))
+		List<WriteColumnInfo?> placed = new List<WriteColumnInfo?>();
+		foreach (WriteColumnInfo column in ordered.Where((WriteColumnInfo c) => c.Index >= 0))
 		{
-			while (list.Count <= item.Index)
+			while (placed.Count <= column.Index)
 			{
-				list.Add(null);
+				placed.Add(null);
 			}
-			WriteColumnInfo? writeColumnInfo = list[item.Index];
-			if (writeColumnInfo != null)
+			WriteColumnInfo? taken = placed[column.Index];
+			if (taken != null)
 			{
 				// When two columns claim the same index, the first one keeps the slot; the second
 				// is reported and dropped from the layout.
-				writeProblems.Add("'" + writeColumnInfo.Member + "' and '" + item.Member + "' both have column index " + item.Index.ToString(CultureInfo.InvariantCulture));
+				writeProblems.Add("'" + taken.Member + "' and '" + column.Member + "' both have column index " + column.Index.ToString(CultureInfo.InvariantCulture));
 			}
 			else
 			{
-				list[item.Index] = item;
+				placed[column.Index] = column;
 			}
 		}
-		int num = 0;
-		foreach (WriteColumnInfo item2 in ordered.Where((WriteColumnInfo c) => c.Index < 0))
+		int free = 0;
+		foreach (WriteColumnInfo column in ordered.Where((WriteColumnInfo c) => c.Index < 0))
 		{
 			// The cursor only moves forward, so unindexed columns keep their relative order while
 			// taking the lowest free slots.
-			while (num < list.Count && list[num] != null)
+			while (free < placed.Count && placed[free] != null)
 			{
-				num++;
+				free++;
 			}
-			if (num == list.Count)
+			if (free == placed.Count)
 			{
-				list.Add(item2);
+				placed.Add(column);
 			}
 			else
 			{
-				list[num] = item2;
+				placed[free] = column;
 			}
-			num++;
+			free++;
 		}
-		return list;
+		return placed;
 	}
 
 	private static bool IsNullable(ITypeSymbol? t)
@@ -2399,11 +2381,11 @@ internal sealed class RecordParser
 			}
 			return Array.Empty<string>();
 		}
-		if (!(constant.Value is string item))
+		if (!(constant.Value is string text))
 		{
 			return Array.Empty<string>();
 		}
-		return new string[1] { item };
+		return new string[1] { text };
 	}
 
 	private static string[] Trimmed(string[] values)
@@ -2418,21 +2400,21 @@ internal sealed class RecordParser
 		{
 			return Default(parameterType);
 		}
-		ITypeSymbol typeSymbol = ((parameterType is INamedTypeSymbol namedTypeSymbol && namedTypeSymbol.OriginalDefinition?.SpecialType == SpecialType.System_Nullable_T) ? namedTypeSymbol.TypeArguments[0] : parameterType);
+		ITypeSymbol valueType = ((parameterType is INamedTypeSymbol namedTypeSymbol && namedTypeSymbol.OriginalDefinition?.SpecialType == SpecialType.System_Nullable_T) ? namedTypeSymbol.TypeArguments[0] : parameterType);
 		CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-		if (typeSymbol.TypeKind == TypeKind.Enum)
+		if (valueType.TypeKind == TypeKind.Enum)
 		{
-			return "(" + Display(typeSymbol) + ")(" + SymbolDisplay.FormatPrimitive(value, quoteStrings: false, useHexadecimalNumbers: false) + ")";
+			return "(" + Display(valueType) + ")(" + SymbolDisplay.FormatPrimitive(value, quoteStrings: false, useHexadecimalNumbers: false) + ")";
 		}
 		return value switch
 		{
-			float num => float.IsNaN(num) ? "float.NaN" : (float.IsPositiveInfinity(num) ? "float.PositiveInfinity" : (float.IsNegativeInfinity(num) ? "float.NegativeInfinity" : (num.ToString("R", invariantCulture) + "F"))), 
-			double num2 => double.IsNaN(num2) ? "double.NaN" : (double.IsPositiveInfinity(num2) ? "double.PositiveInfinity" : (double.IsNegativeInfinity(num2) ? "double.NegativeInfinity" : (num2.ToString("R", invariantCulture) + "D"))), 
-			decimal num3 => num3.ToString(invariantCulture) + "M", 
-			long num4 => num4.ToString(invariantCulture) + "L", 
-			ulong num5 => num5.ToString(invariantCulture) + "UL", 
-			uint num6 => num6.ToString(invariantCulture) + "U", 
-			bool flag => flag ? "true" : "false", 
+			float f => float.IsNaN(f) ? "float.NaN" : (float.IsPositiveInfinity(f) ? "float.PositiveInfinity" : (float.IsNegativeInfinity(f) ? "float.NegativeInfinity" : (f.ToString("R", invariantCulture) + "F"))), 
+			double d => double.IsNaN(d) ? "double.NaN" : (double.IsPositiveInfinity(d) ? "double.PositiveInfinity" : (double.IsNegativeInfinity(d) ? "double.NegativeInfinity" : (d.ToString("R", invariantCulture) + "D"))), 
+			decimal m => m.ToString(invariantCulture) + "M", 
+			long l => l.ToString(invariantCulture) + "L", 
+			ulong ul => ul.ToString(invariantCulture) + "UL", 
+			uint u => u.ToString(invariantCulture) + "U", 
+			bool b => b ? "true" : "false", 
 			_ => SymbolDisplay.FormatPrimitive(value, quoteStrings: true, useHexadecimalNumbers: false), 
 		};
 	}
@@ -2530,11 +2512,11 @@ internal sealed class RecordParser
 		{
 			return null;
 		}
-		for (ISymbol? symbol2 = symbol; symbol2 != null; symbol2 = (symbol2 as IPropertySymbol)?.OverriddenProperty)
+		for (ISymbol? current = symbol; current != null; current = (current as IPropertySymbol)?.OverriddenProperty)
 		{
-			if (symbol2.GetAttributes().Any((AttributeData a) => Is(a.AttributeClass, attributeType)))
+			if (current.GetAttributes().Any((AttributeData a) => Is(a.AttributeClass, attributeType)))
 			{
-				return symbol2;
+				return current;
 			}
 		}
 		return null;
@@ -2549,7 +2531,7 @@ internal sealed class RecordParser
 
 	private static string Keyword(TypeDeclarationSyntax declaration)
 	{
-		string text = declaration switch
+		string keyword = declaration switch
 		{
 			RecordDeclarationSyntax recordDeclarationSyntax => recordDeclarationSyntax.ClassOrStructKeyword.IsKind(SyntaxKind.StructKeyword) ? "record struct" : "record", 
 			StructDeclarationSyntax => "struct", 
@@ -2558,9 +2540,9 @@ internal sealed class RecordParser
 		};
 		if (!declaration.Modifiers.Any(SyntaxKind.RefKeyword))
 		{
-			return text;
+			return keyword;
 		}
-		return "ref " + text;
+		return "ref " + keyword;
 	}
 
 	private void Report(DiagnosticDescriptor descriptor, Location? location, params string[] arguments)
@@ -2570,10 +2552,10 @@ internal sealed class RecordParser
 
 	private bool HasColumnIndex(ISymbol symbol)
 	{
-		AttributeData? attributeData = Attribute(symbol, columnAttribute);
-		if (attributeData != null)
+		AttributeData? column = Attribute(symbol, columnAttribute);
+		if (column != null)
 		{
-			return attributeData.NamedArguments.Any((KeyValuePair<string, TypedConstant> a) => a.Key == "Index" && a.Value.Value is int num && num >= 0);
+			return column.NamedArguments.Any((KeyValuePair<string, TypedConstant> a) => a.Key == "Index" && a.Value.Value is int index && index >= 0);
 		}
 		return false;
 	}
