@@ -17,10 +17,10 @@ namespace CsvHelper.Generators
 			// Only type declarations are matched, so the attribute placed on anything else is
 			// ignored.
 			var records = context.SyntaxProvider
-				.ForAttributeWithMetadataName("CsvHelper.CsvRecordAttribute", (node, _) => node is TypeDeclarationSyntax, (@as, cancellationToken) => RecordParser.Parse(@as, cancellationToken))
+				.ForAttributeWithMetadataName("CsvHelper.CsvRecordAttribute", (node, _) => node is TypeDeclarationSyntax, (syntaxContext, cancellationToken) => RecordParser.Parse(syntaxContext, cancellationToken))
 				.WithTrackingName(TrackingName);
 			var maps = context.SyntaxProvider
-				.ForAttributeWithMetadataName("CsvHelper.CsvRecordMapAttribute", (node, _) => node is TypeDeclarationSyntax, (@do, cancellationToken) => RecordParser.ParseMap(@do, cancellationToken));
+				.ForAttributeWithMetadataName("CsvHelper.CsvRecordMapAttribute", (node, _) => node is TypeDeclarationSyntax, (syntaxContext, cancellationToken) => RecordParser.ParseMap(syntaxContext, cancellationToken));
 
 			// Projection members are only emitted when the assembly references CsvHelper.Linq or is marked with
 			// [assembly: CsvRecordProjections].
@@ -37,7 +37,7 @@ namespace CsvHelper.Generators
 			// Types marked with [CsvConverter] are parsed per file; the [assembly: CsvConverter(typeof(...))]
 			// attributes are read from the compilation and only checked here.
 			var converters = context.SyntaxProvider
-				.ForAttributeWithMetadataName("CsvHelper.CsvConverterAttribute", (node, _) => node is TypeDeclarationSyntax, (@is, cancellationToken) => MapperParser.Parse(@is, cancellationToken));
+				.ForAttributeWithMetadataName("CsvHelper.CsvConverterAttribute", (node, _) => node is TypeDeclarationSyntax, (syntaxContext, cancellationToken) => MapperParser.Parse(syntaxContext, cancellationToken));
 			context.RegisterSourceOutput(converters, (context, model) =>
 			{
 				foreach (var diagnostic in model.Diagnostics)

@@ -81,7 +81,7 @@ static class MapperParser
 			c.Parameters[1].Type.SpecialType == SpecialType.System_String );
 		var parameterlessConstructor = constructors.FirstOrDefault( c => c.Parameters.Length == 1 && Is( c.Parameters[0].Type, reader ) );
 
-		var converterProblem = ( string? )null;
+		string? converterProblem = null;
 
 		// Checks run in order and only the first problem found is reported.
 		if( converter.IsAbstract )
