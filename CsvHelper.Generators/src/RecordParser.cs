@@ -1464,11 +1464,11 @@ internal sealed class RecordParser
 				memberType = namedTypeSymbol.TypeArguments[0];
 			}
 		}
-		if (!(memberType is INamedTypeSymbol namedTypeSymbol2) || (Attribute(namedTypeSymbol2, recordAttribute) == null && Attribute(namedTypeSymbol2, converterAttribute) == null))
+		if (!(memberType is INamedTypeSymbol record) || (Attribute(record, recordAttribute) == null && Attribute(record, converterAttribute) == null))
 		{
 			return null;
 		}
-		return namedTypeSymbol2;
+		return record;
 	}
 
 	private bool LeadsBack(INamedTypeSymbol record, HashSet<INamedTypeSymbol> visited)

@@ -44,14 +44,14 @@ internal static class AsciiField
 			// Longer fields cover only the first 16 and the last 16 characters, so the caller must
 			// keep longer input away from this path.
 			var mid = Vector128.LoadUnsafe(in source, 8);
-			var tail2 = Vector128.LoadUnsafe(in source, (uint)(length - 16));
-			if (((head | mid | tail2 | tail) & eightBit) != default)
+			var beforeTail = Vector128.LoadUnsafe(in source, (uint)(length - 16));
+			if (((head | mid | beforeTail | tail) & eightBit) != default)
 			{
 				return -1;
 			}
 
 			var narrowHead = Vector128.Narrow(head, mid);
-			var narrowTail = Vector128.Narrow(tail2, tail);
+			var narrowTail = Vector128.Narrow(beforeTail, tail);
 			Vector128.StoreUnsafe(narrowHead, ref dst);
 			Vector128.StoreUnsafe(narrowTail, ref Unsafe.Add(ref dst, length - 16));
 

@@ -251,20 +251,20 @@ public sealed record CsvWriterOptions
 
 		// A comment prefix equal to the separator, quote or escape would make a row's first field
 		// look like a comment line.
-		if (CommentPrefix is { } prefix2)
+		if (CommentPrefix is { } comment)
 		{
-			CsvReaderOptions.ValidateAscii(prefix2, nameof(CommentPrefix));
-			if (prefix2 == separator)
+			CsvReaderOptions.ValidateAscii(comment, nameof(CommentPrefix));
+			if (comment == separator)
 			{
 				throw new ArgumentException($"{nameof(Separator)} and {nameof(CommentPrefix)} must differ.", nameof(CommentPrefix));
 			}
 
-			if (Mode == CsvMode.Rfc4180 && prefix2 == Quote)
+			if (Mode == CsvMode.Rfc4180 && comment == Quote)
 			{
 				throw new ArgumentException($"{nameof(Quote)} and {nameof(CommentPrefix)} must differ.", nameof(CommentPrefix));
 			}
 
-			if (Mode == CsvMode.Escape && prefix2 == Escape)
+			if (Mode == CsvMode.Escape && comment == Escape)
 			{
 				throw new ArgumentException($"{nameof(Escape)} and {nameof(CommentPrefix)} must differ.", nameof(CommentPrefix));
 			}

@@ -25,7 +25,7 @@ namespace CsvHelper
 			}
 		}
 
-		public static int get_MaxLength()
+		public static int MaxLength()
 		{
 			// Largest array length the runtime allows, used as the upper bound when growing
 			// buffers.
